@@ -46,12 +46,15 @@ namespace AIBridge.Tests
         }
 
         [Fact]
-        public void AFailingStepEndsThePlanThere()
+        public void AFailingStepEndsThePlanThereAndIsSpokenWithItsStep()
         {
+            var first = game.Obj("voice", GameRun.P("detail", "chatty"));
             game.Call("flight_plan", GameRun.P("name", "bad", "steps", new List<object> { Step("do", "message", "text", "one"), Step("do", "vessel"), Step("do", "message", "text", "three") }));
             var w = game.Obj("wait", GameRun.P("until", GameRun.P("sequence_done", true), "timeout_s", 20));
-            Assert.StartsWith("flight plan 'bad' failed step 2 (vessel)", (string)w["flight_plan"]);
+            Assert.StartsWith("flight plan 'bad' failed: step 2 (vessel): ", (string)w["flight_plan"]);
             Assert.False(game.Shows("AI:</color> three", 1));
+            var said = game.Obj("voice", GameRun.P("since", first["last_id"], "timeout_s", 10));
+            Assert.Contains(said["lines"] as List<object>, l => (string)((Dictionary<string, object>)l)["text"] == "Warning. Flight plan failed at step 2.");
         }
 
         [Fact]

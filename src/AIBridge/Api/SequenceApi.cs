@@ -106,7 +106,7 @@ namespace AIBridge.Api
                         yield return current;
                     }
                 }
-                if (call.Error != null) { End("failed step " + (step + 1) + " (" + doing + "): " + call.Error); yield break; }
+                if (call.Error != null) { End("failed: step " + (step + 1) + " (" + doing + "): " + call.Error); yield break; }
             }
             step = plan.Count - 1;
             End("finished (" + plan.Count + " steps)");
