@@ -134,7 +134,11 @@ namespace AIBridge.Tests
 
             var both = L(game.Call("add_node", P("in_seconds", 600, "radial", 10)));
             Assert.Equal(new[] { 10.0, 0.0 }, both.Select(x => N(x, "radial")));   // in time order
-            Assert.Single(L(game.Call("remove_nodes", P("index", 0))));
+            // The earlier node removed, the one left keeps its own burn and leads where it led before.
+            var left = Assert.Single(L(game.Call("remove_nodes", P("index", 0))));
+            Assert.Equal(new[] { 0.0, 50.0, 0.0, N(n, "ut") }, new[] { N(left, "prograde"), N(left, "normal"), N(left, "radial"), N(left, "ut") });
+            foreach (var key in new[] { "apoapsis_m", "periapsis_m", "inclination_deg" })
+                Assert.Equal(N(D(n, "result"), key), N(D(left, "result"), key), 0);
             Assert.Contains("No maneuver node with index 5", game.Error("edit_node", P("index", 5)));
             Assert.Empty(L(game.Call("remove_nodes")));
             Assert.Contains("'at' must be apoapsis, periapsis or now", game.Error("add_node", P("at", "noon")));

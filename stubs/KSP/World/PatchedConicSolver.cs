@@ -160,14 +160,16 @@ public class ManeuverNode
     public Orbit patch, nextPatch;
     public PatchedConicSolver solver;
 
-    // What nextPatch was made from: while only the vessel's own orbit changes under a node on it (it is burning),
-    // the planned orbit stays and DeltaV shrinks to what is left to do; any other node keeps its DeltaV.
+    // What nextPatch was made from, and on which orbit: while only the vessel's own orbit changes under a node on it
+    // (it is burning), the planned orbit stays and DeltaV shrinks to what is left to do; any other node keeps its
+    // DeltaV, as does one that has just come to sit on the vessel's orbit because the node before it was removed.
     Vector3d builtDeltaV;
     double builtUT = double.NaN;
+    Orbit builtOn;
 
     internal void Rebuild()
     {
-        if (nextPatch != null && UT == builtUT && DeltaV == builtDeltaV && patch == solver.orbit && nextPatch.referenceBody == patch.referenceBody)
+        if (nextPatch != null && UT == builtUT && DeltaV == builtDeltaV && patch == solver.orbit && patch == builtOn && nextPatch.referenceBody == patch.referenceBody)
             DeltaV = ToNode(patch, UT, nextPatch.getOrbitalVelocityAtUT(UT) - patch.getOrbitalVelocityAtUT(UT));
         else
         {
@@ -177,6 +179,7 @@ public class ManeuverNode
         }
         builtDeltaV = DeltaV;
         builtUT = UT;
+        builtOn = patch;
     }
 
     // The burn still to make from the current orbit, in world axes.
