@@ -183,16 +183,18 @@ namespace AIBridge.Tests
             Assert.Equal(last, N((Dictionary<string, object>)since[0], "id"));
         }
 
+        // The capsule on a Terrier stage, over a decoupler and a Swivel stage.
+        static readonly List<object> TwoStage = new List<object>
+        {
+            Part("mk1pod.v2", "pod"), Part("parachuteSingle", null, "pod", "node", "top"),
+            Part("fuelTank", "upper", "pod"), Part("liquidEngine3.v2", "terrier", "upper"),
+            Part("Decoupler.1", "dec", "terrier"), Part("fuelTank", "lower", "dec"), Part("liquidEngine2", null, "lower"),
+        };
+
         [Fact]
         public void AutostageDropsTheSpentStage()
         {
-            var twoStage = new List<object>
-            {
-                Part("mk1pod.v2", "pod"), Part("parachuteSingle", null, "pod", "node", "top"),
-                Part("fuelTank", "upper", "pod"), Part("liquidEngine3.v2", "terrier", "upper"),
-                Part("Decoupler.1", "dec", "terrier"), Part("fuelTank", "lower", "dec"), Part("liquidEngine2", null, "lower"),
-            };
-            Launch("Two stages", twoStage);
+            Launch("Two stages", TwoStage);
             // Lit first: with nothing burning, auto-staging would fire the first stage itself.
             game.Obj("control", P("throttle", 1, "stage", true));
             var st = game.Obj("autostage", P("on", true, "stop_at_stage", 1));
@@ -235,6 +237,25 @@ namespace AIBridge.Tests
             Assert.InRange(N(v, "altitude_m"), 60, 80);
             Assert.InRange(N(v, "ut"), N(saved, "ut"), N(saved, "ut") + 30);
             Assert.Equal("180/180", D(v, "resources")["LiquidFuel"]);
+        }
+
+        // A quickloaded flight still comes apart where its stages meet, and keeps its node and its groups.
+        [Fact]
+        public void QuickloadKeepsTheStagesTheNodesAndTheActionGroups()
+        {
+            Launch("Reloaded", TwoStage);
+            game.Obj("control", P("sas", true, "gear", true));
+            var node = L(game.Call("add_node", P("in_seconds", 600, "prograde", 100)))[0];
+            game.Obj("quicksave", P("name", "pad"));
+            game.Obj("quickload", P("name", "pad"));
+
+            Assert.Equal(N(node, "ut"), N(Assert.Single(L(game.Call("nodes"))), "ut"));
+            var controls = D(game.Obj("vessel"), "controls");
+            Assert.Equal(new object[] { true, true, false }, new[] { controls["sas"], controls["gear"], controls["brakes"] });
+            game.Obj("control", P("stage", true));
+            Until(x => !game.Reply("control", P("stage", true)).ContainsKey("error"), "the second stage after the cool-down", 10);
+            Until(x => N(game.Obj("vessel", P("full", true)), "part_count") == 4, "the lower stage dropped", 20);
+            game.Obj("goto", P("scene", "space_center"));   // a quickloaded flight cannot be reverted
         }
 
         [Fact]

@@ -1,5 +1,6 @@
 // Stand-in for KSP: a game's flights as its save holds them (FLIGHTSTATE: the time and a VESSEL node for each
-// vessel, with its ORBIT and PART nodes), taken from the world's vessels and made back into them.
+// vessel, with its ORBIT, PART, ACTIONGROUPS and FLIGHTPLAN nodes), taken from the world's vessels and made back
+// into them.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -106,12 +107,30 @@ public class ProtoVessel
         {
             n.AddValue("body", FlightGlobals.Bodies.IndexOf(v.mainBody));
         }
+        var groups = n.AddNode("ACTIONGROUPS");
+        foreach (KSPActionGroup g in Enum.GetValues(typeof(KSPActionGroup)))
+            if (g != KSPActionGroup.None) groups.AddValue(g.ToString(), v.ActionGroups[g]);
+        if (v.patchedConicSolver != null)
+        {
+            var plan = n.AddNode("FLIGHTPLAN");
+            foreach (var node in v.patchedConicSolver.maneuverNodes)
+            {
+                var m = plan.AddNode("MANEUVER");
+                m.AddValue("UT", node.UT);
+                m.AddValue("dV", KSPUtil.WriteVector(node.DeltaV));
+            }
+        }
         Quaternion toRoot = Quaternion.Inverse(root.rotation);
         foreach (var p in v.parts)
         {
             var pn = n.AddNode("PART");
             pn.AddValue("name", p.partInfo != null ? p.partInfo.name : p.name);
             pn.AddValue("parent", p.parent != null ? v.parts.IndexOf(p.parent) : -1);
+            // The parts on its nodes, by their place in the vessel, as KSP's attN and srfN lines give them.
+            foreach (var a in p.attachNodes)
+                if (v.parts.Contains(a.attachedPart)) pn.AddValue("attN", a.id + "," + v.parts.IndexOf(a.attachedPart));
+            if (p.srfAttachNode != null && v.parts.Contains(p.srfAttachNode.attachedPart))
+                pn.AddValue("srfN", p.srfAttachNode.id + "," + v.parts.IndexOf(p.srfAttachNode.attachedPart));
             pn.AddValue("position", KSPUtil.WriteVector(toRoot * (p.transform.position - root.position)));
             pn.AddValue("rotation", KSPUtil.WriteQuaternion(toRoot * p.transform.rotation));
             pn.AddValue("istg", p.inverseStage);
@@ -154,6 +173,20 @@ public class ProtoVessel
         v.longitude = Game.Number(n, "lon");
         v.altitude = Game.Number(n, "alt");
         int.TryParse(n.GetValue("stg"), out v.currentStage);
+        var groups = n.GetNode("ACTIONGROUPS");
+        if (groups != null)
+            foreach (KSPActionGroup g in Enum.GetValues(typeof(KSPActionGroup)))
+            {
+                bool on;
+                if (bool.TryParse(groups.GetValue(g.ToString()), out on)) v.ActionGroups.SetGroup(g, on);
+            }
+        var plan = n.GetNode("FLIGHTPLAN");
+        if (plan != null)
+        {
+            v.patchedConicSolver = new PatchedConicSolver();
+            foreach (var m in plan.GetNodes("MANEUVER"))
+                v.patchedConicSolver.AddManeuverNode(Game.Number(m, "UT")).DeltaV = KSPUtil.ParseVector3(m.GetValue("dV"));
+        }
         v.loaded = false;
         v.packed = true;
 
@@ -190,9 +223,23 @@ public class ProtoVessel
                 p.parent = parts[parent];
                 parts[parent].children.Add(p);
             }
+            foreach (string attN in partNodes[i].GetValues("attN"))
+            {
+                AttachNode a = p.attachNodes.Find(x => x.id == attN.Split(',')[0]);
+                if (a != null) a.attachedPart = Linked(attN, parts);
+            }
+            string srfN = partNodes[i].GetValue("srfN");
+            if (srfN != null && p.srfAttachNode != null) p.srfAttachNode.attachedPart = Linked(srfN, parts);
         }
         v.rootPart = parts.Count > 0 ? rootObject.GetComponent<Part>() : null;
         return v;
+    }
+
+    // The part an attN or srfN line names by its place in the vessel ("top,3"); null if there is none.
+    static Part Linked(string line, List<Part> parts)
+    {
+        int k;
+        return int.TryParse(line.Substring(line.IndexOf(',') + 1), out k) && k >= 0 && k < parts.Count ? parts[k] : null;
     }
 
     /// <summary>One part from its PART node: a copy of its catalog entry's part, with the mass, stage, crew,
