@@ -242,6 +242,8 @@ namespace AIBridge.Tests
             Assert.Equal(90.0, D(v, "attitude")["pitch"]);
             Assert.Equal(1653.0, L(D(v, "propulsion")["stages"])[0]["dv_vac"]);
             Assert.Equal("flight", game.Obj("status")["scene"]);
+            // back to the building the launched craft was built in, though the SPH had the last craft open
+            Assert.Equal("vab", game.Obj("revert", P("to", "editor"))["scene"]);
 
             // the aircraft on the runway, along it; the pilot asked for by name, who is then aboard
             var plane = game.Obj("launch", P("craft", "Swallow", "crew", new List<object> { "Bob" }));

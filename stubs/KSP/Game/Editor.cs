@@ -402,6 +402,7 @@ public static class FlightDriver
         newShipFlagURL = missionFlagURL;
         LaunchSiteName = launchSiteName;
         newShipManifest = manifest;
+        ShipConstruction.ShipType = ship.shipFacility;
         CanRevertToPostInit = CanRevertToPrelaunch = true;
         launchUT = Planetarium.GetUniversalTime();
         launchFunds = Funding.Instance != null ? Funding.Instance.Funds : 0;
