@@ -116,6 +116,24 @@ namespace AIBridge.Tests
             Assert.Equal("No docking port of this vessel is docked.", game.Error("undock"));
         }
 
+        // Two ports joined face to face in the editor hold the craft together until undocked, and are not free.
+        [Fact]
+        public void PortsJoinedInTheEditorUndockIntoTwoVessels()
+        {
+            Leave();
+            game.Obj("new_save", P("name", "Joined", "mode", "sandbox", "skip_intro", true));
+            game.Obj("build_craft", P("name", "Pair", "show", false, "parts", new List<object>
+            {
+                P("part", "mk1pod.v2", "id", "pod"), P("part", "dockingPort2", "id", "a", "on", "pod", "node", "top"),
+                P("part", "dockingPort2", "id", "b", "on", "a", "node", "top", "my_node", "top"), P("part", "probeCoreOcto.v2", "on", "b"),
+            }));
+            game.Obj("launch", P("craft", "Pair"));
+            Assert.Equal(new[] { "PreAttached", "PreAttached" }, L(game.Obj("ports")["this_vessel"]).Select(p => (string)p["state"]));
+            var u = game.Obj("undock");
+            Assert.Equal((2.0, 4.0), (N(u, "parts"), N(u, "parts_before")));
+            Assert.Equal(2, L(game.Call("vessels")).Count(v => (string)v["name"] == "Pair"));
+        }
+
         [Fact]
         public void DockRefusesWhatItCannotDo()
         {

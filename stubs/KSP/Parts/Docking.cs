@@ -52,6 +52,9 @@ public class ModuleDockingNode : PartModule, ITargetable
     // The port's facing: the model's transform of that name; the sizes it takes: nodeType, comma-separated.
     [KSPField]
     public string nodeTransformName = "dockingNode";
+    // The attach node on the port's face: a part fastened there in the editor makes the port PreAttached.
+    [KSPField]
+    public string referenceAttachNode = "";
 
     // From the part's cfg, or from a save: there also the state it was in, the part it is docked to (by its place in
     // the vessel, found once the vessel is whole) and the vessel its side was.
@@ -102,6 +105,11 @@ public class ModuleDockingNode : PartModule, ITargetable
             otherNode = v.parts[partner].FindModuleImplementing<ModuleDockingNode>();
             partner = -1;
         }
+        // Fastened face to face in the editor: PreAttached until decoupled, then clear of the other part first.
+        AttachNode face = part.attachNodes.Find(n => n.id == referenceAttachNode);
+        bool covered = face != null && face.attachedPart != null;
+        if (fsm.CurrentState == st_ready && covered) Go(st_preattached, null);
+        else if (fsm.CurrentState == st_preattached && !covered) Go(st_disengage, null);
         if (HighLogic.LoadedScene != GameScenes.FLIGHT || v == null || !v.loaded || v.packed || !v.placed || nodeTransform == null) return;
         KFSMState s = fsm.CurrentState;
         if (s == st_disengage && Near(acquireRange * 1.5, false) == null) Go(st_ready, null);
@@ -285,8 +293,17 @@ public class ModuleDockingNode : PartModule, ITargetable
     [KSPEvent(guiName = "Undock", guiActive = true)]
     public void UndockSameVessel() => Undock();
 
+    // A PreAttached port lets go of the part on its face as a decoupler does: what hangs below leaves as a vessel.
     [KSPEvent(guiName = "Decouple Node", guiActive = true)]
-    public void Decouple() => Undock();
+    public void Decouple()
+    {
+        AttachNode face = part.attachNodes.Find(n => n.id == referenceAttachNode);
+        Part other = face != null ? face.attachedPart : null;
+        if (fsm.CurrentState != st_preattached || other == null || vessel == null) { Undock(); return; }
+        float push = undockEjectionForce * TimeWarp.fixedDeltaTime / 0.1f;
+        if (other == part.parent) FlightPhysics.Split(vessel, part, push);
+        else if (other.parent == part) FlightPhysics.Split(vessel, other, push);
+    }
 
     // A port is a target of its own, on its vessel's orbit.
     public Orbit GetOrbit() => vessel != null ? vessel.orbit : null;
