@@ -246,6 +246,20 @@ namespace AIBridge.Tests
             Assert.Contains("Give one of: ut, seconds, hours, sun", game.Error("set_time"));
         }
 
+        // A craft launched after a flight at the Mun stands on the pad with its parts in line, as on a fresh save.
+        [Fact]
+        public void LaunchAfterAFlightAtTheMunStandsInLineOnThePad()
+        {
+            Fly("Lander");
+            game.Obj("goto", P("scene", "space_center"));
+            game.Obj("build_craft", P("name", "Cap", "show", false, "parts", new List<object> { Part("mk1pod.v2", "pod"), Part("parachuteSingle", null, "pod", "node", "top"), Part("fuelTank", null, "pod") }));
+            game.Obj("launch", P("craft", "Cap"));
+            game.Obj("quicksave", P("name", "cap"));
+            Assert.Equal("PRELAUNCH", game.Obj("vessel")["situation"]);
+            foreach (string line in File.ReadAllLines(Path.Combine(game.Root, "saves", "orbit", "ai_cap.sfs")).Where(l => l.Trim().StartsWith("position = ")))
+                Assert.InRange(double.Parse(line.Split('=')[1].Split(',')[0], System.Globalization.CultureInfo.InvariantCulture), -0.05, 0.05);
+        }
+
         [Fact]
         public void WaitReturnsWhenItsConditionIsMet()
         {

@@ -412,11 +412,15 @@ public static class FlightDriver
         Part root = ship.parts[0];
         Vector3 size = ShipConstruction.CalculateCraftSize(ship);
         float height = root.transform.position.y - ShipConstruction.CraftBounds(ship).min.y;
+        // The world's centre moves to the new vessel first: placed a Mun's distance from it, the parts' single-
+        // precision places would come out of line.
+        var v = root.gameObject.AddComponent<Vessel>();
+        v.mainBody = spawn.body;
+        FlightGlobals.SetActiveVessel(v);
         Transform site = spawn.GetSpawnPointTransform();
         root.transform.rotation = site.rotation * root.transform.rotation;
         root.transform.position = site.position + site.rotation * new Vector3(0, height, 0);
 
-        var v = root.gameObject.AddComponent<Vessel>();
         v.vesselName = ship.shipName;
         v.rootPart = root;
         v.parts = new List<Part>(ship.parts);
@@ -434,7 +438,6 @@ public static class FlightDriver
         // Nothing is staged yet: the first stage to fire is the highest.
         v.currentStage = stages + 1;
         v.situation = Vessel.Situations.PRELAUNCH;
-        v.mainBody = spawn.body;
         v.CoM = v.CurrentCoM;
         v.CoMD = v.CoM;
         v.latitude = spawn.body.GetLatitude(v.CoMD);
