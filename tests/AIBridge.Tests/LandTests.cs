@@ -126,9 +126,9 @@ namespace AIBridge.Tests
         }
 
         // Aimed at a spot, the de-orbit burn is planned with the entry predicted for the craft as it will enter the air:
-        // without the stages dropped before entry, unless told not to stage.
+        // without the stages dropped before entry, unless told not to stage. Flown through the game's air, it lands near.
         [Fact]
-        public void KerbinEntryIsAimedWithTheEntryModel()
+        public void KerbinEntryIsAimedWithTheEntryModelAndLandsNearTheSpot()
         {
             InOrbit("Aimed", Capsule, 1, 680000);
             var whole = (Dictionary<string, object>)game.Obj("land", P("lat", 0.5, "lon", -40, "stage", false))["plan"];
@@ -144,7 +144,9 @@ namespace AIBridge.Tests
             Assert.InRange(N(whole, "drag_area_mach3"), N(plan, "drag_area_mach3"), 2);
             Assert.InRange(N(plan, "predicted_peak_g"), 1, 20);
             Assert.Equal(70000 * 0.30, N(plan, "entry_periapsis_m"), 0);
-            game.Obj("abort_program");
+
+            var miss = Regex.Match(Finished(900), @"([\d.]+) (k?m) from latitude 0.5, longitude -40");
+            Assert.InRange(double.Parse(miss.Groups[1].Value, CultureInfo.InvariantCulture) * (miss.Groups[2].Value == "km" ? 1000 : 1), 0, 5000);
         }
 
         [Fact]

@@ -9,8 +9,6 @@ using UnityEngine;
 
 internal static class PartLoads
 {
-    const double DragCoefficient = 0.2;                       // of a part's box across the flow, as the flight has it
-    const double ChuteSemiArea = 15, ChuteFullArea = 500;     // drag area (Cd x m^2) of a chute half and fully open
     const double AirHeat = 1004;                              // J/(kg K): how much warmer air gets for the speed it loses
     const double SkinRate = 0.002;                            // how fast the skin takes the air's heat, per kg/(m^2 s) of air met
     const double Room = 288;                                  // K, a part's temperature out of the air when first seen
@@ -68,25 +66,15 @@ internal static class PartLoads
 
     // ------------------------------------------------------------------ drag
 
-    // The drag of each part's box across the flow, and of its open chutes, as the flight pushes the vessel with it.
+    // The drag of each part, and of its open chutes, as the flight pushes the vessel with it.
     static void Drag(Vessel v)
     {
         double speed = v.srfSpeed;
         Vector3 flow = speed > 0.01 ? (Vector3)(v.srf_velocity / speed) : Vector3.zero;
-        double q = 0.5 * v.atmDensity * speed * speed;   // Pa
         foreach (Part p in v.parts)
         {
             p.dragVectorDir = flow;
-            p.dragScalar = 0;
-            Bounds box;
-            if (q <= 0 || !v.boxes.TryGetValue(p, out box)) continue;
-            Vector3 d = p.transform.InverseTransformDirection(flow);
-            Vector3 e = box.extents;
-            double area = 4 * (Math.Abs(d.x) * e.y * e.z + Math.Abs(d.y) * e.x * e.z + Math.Abs(d.z) * e.x * e.y);
-            foreach (ModuleParachute c in p.FindModulesImplementing<ModuleParachute>())
-                area += (c.deploymentState == ModuleParachute.deploymentStates.DEPLOYED ? ChuteFullArea
-                      : c.deploymentState == ModuleParachute.deploymentStates.SEMIDEPLOYED ? ChuteSemiArea : 0) / DragCoefficient;
-            p.dragScalar = (float)(q * DragCoefficient * area / 1000);
+            p.dragScalar = v.atmDensity > 0 && speed > 0.01 ? (float)FlightPhysics.PartDrag(v, p, v.srf_velocity / speed, speed) : 0;
         }
     }
 

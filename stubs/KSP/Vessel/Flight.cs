@@ -15,6 +15,7 @@ public partial class Vessel
     internal QuaternionD attitude = QuaternionD.identity;
     internal Vector3 spin;                                  // radians a second about the root part's axes
     internal readonly Dictionary<Part, Bounds> boxes = new Dictionary<Part, Bounds>();   // each part's box, in its frame
+    internal readonly Dictionary<Part, List<Vector3>> faces = new Dictionary<Part, List<Vector3>>();   // and its model's faces
     internal double launchUT = double.NaN;
     internal double lastUT;                                 // when the figures were last worked out
 }
@@ -22,7 +23,6 @@ public partial class Vessel
 internal static class FlightPhysics
 {
     const double G0 = 9.80665;
-    const double DragCoefficient = 0.2;          // of a part's box across the flow
     const double ChuteSemiArea = 15, ChuteFullArea = 500;   // drag area (Cd x m^2) of a chute half and fully open
     const double ChuteFullAltitude = 1000;       // KSP's default deployAltitude, m above the ground
     const double RcsIsp = 240;
@@ -125,14 +125,43 @@ internal static class FlightPhysics
             for (int i = 0; i < 8; i++)
             {
                 Vector3 c = m.center + Vector3.Scale(m.extents, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1));
-                for (Transform t = mf.transform; t != p.transform && t != null; t = t.parent)
-                    c = t.localRotation * Vector3.Scale(t.localScale, c) + t.localPosition;
+                c = InPart(p, mf.transform, c);
                 if (!any) b = new Bounds(c, Vector3.zero);
                 b.Encapsulate(c);
                 any = true;
             }
         }
         return any ? b : new Bounds(Vector3.zero, new Vector3(1.25f, 1, 1.25f));
+    }
+
+    // A point of a mesh under the part, in the part's frame.
+    static Vector3 InPart(Part p, Transform t, Vector3 c)
+    {
+        for (; t != p.transform && t != null; t = t.parent) c = t.localRotation * Vector3.Scale(t.localScale, c) + t.localPosition;
+        return c;
+    }
+
+    // The part's model faces in its frame, each as its area along its normal; faces turned the same way are summed,
+    // as what they show the flow adds up.
+    static List<Vector3> Faces(Part p)
+    {
+        var faces = new List<Vector3>();
+        foreach (MeshFilter mf in p.GetComponentsInChildren<MeshFilter>(true))
+        {
+            if (mf.sharedMesh == null || mf.GetComponentsInParent<Part>(true)[0] != p) continue;
+            Vector3[] at = mf.sharedMesh.vertices;
+            for (int i = 0; i < at.Length; i++) at[i] = InPart(p, mf.transform, at[i]);
+            int[] tris = mf.sharedMesh.triangles;
+            for (int i = 0; i + 2 < tris.Length; i += 3)
+            {
+                Vector3 f = Vector3.Cross(at[tris[i + 1]] - at[tris[i]], at[tris[i + 2]] - at[tris[i]]) * 0.5f;
+                if (f.sqrMagnitude < 1e-12f) continue;
+                int k = faces.FindIndex(g => Vector3.Dot(g.normalized, f.normalized) > 0.9999f);
+                if (k >= 0) faces[k] += f;
+                else faces.Add(f);
+            }
+        }
+        return faces;
     }
 
     static double PartMass(Part p) { return p.mass + p.GetResourceMass(); }
@@ -270,12 +299,25 @@ internal static class FlightPhysics
     static void Air(Vessel v, CelestialBody body, double alt, double speed)
     {
         double p = body.GetPressure(alt);
-        double rho = p > 0 ? body.GetDensity(p, body.GetTemperature(alt)) : 0;
+        double rho = p > 0 ? body.GetDensity(p, Temperature(v, body, alt)) : 0;
         double sound = body.GetSpeedOfSound(p, rho);
         v.staticPressurekPa = p;
         v.atmDensity = rho;
         v.dynamicPressurekPa = 0.5 * rho * speed * speed / 1000;
         v.mach = sound > 0 ? speed / sound : 0;
+    }
+
+    // The air's temperature as KSP has it: warmer towards the equator and where the sun stands high (most in the
+    // early afternoon), by the body's latitude and sun curves, the more the nearer the ground.
+    static double Temperature(Vessel v, CelestialBody body, double alt)
+    {
+        Vector3d up = body.GetSurfaceNVector(v.latitude, v.longitude);
+        Vector3d sun = (FlightGlobals.Bodies[0].position - (body.position + up * body.Radius)).normalized;
+        Vector3d afternoon = QuaternionD.AngleAxis(45 * Math.Sign(body.rotationPeriod), (Vector3d)body.bodyTransform.up) * up;
+        double day = (1 + Vector3d.Dot(sun, afternoon)) / 2;
+        float lat = (float)Math.Abs(v.latitude);
+        return body.GetTemperature(alt) + body.atmosphereTemperatureSunMultCurve.Evaluate((float)alt)
+            * (body.latitudeTemperatureBiasCurve.Evaluate(lat) + body.latitudeTemperatureSunMultCurve.Evaluate(lat) * day);
     }
 
     // ------------------------------------------------------------------ engines and RCS
@@ -408,8 +450,8 @@ internal static class FlightPhysics
         return 2 * sinAoa * Math.Sqrt(Math.Max(0, 1 - sinAoa * sinAoa));
     }
 
-    // Drag on each part's box across the flow, open parachutes as large drag, lift on lifting surfaces from their
-    // lift curve at the angle of attack; control surfaces add the torque their deflection could give.
+    // Drag on each part, open parachutes as large drag, lift on lifting surfaces from their lift curve at the angle
+    // of attack; control surfaces add the torque their deflection could give.
     static Vector3d Aero(Vessel v, Vector3d airVel, Vector3d com, ref Vector3 avail)
     {
         Chutes(v);
@@ -422,13 +464,7 @@ internal static class FlightPhysics
         foreach (Part p in v.parts)
         {
             QuaternionD rot = PartRot(v, p);
-            Vector3d d = QuaternionD.Inverse(rot) * dir;
-            Vector3 e = BoxOf(v, p).extents;
-            double area = 4 * (Math.Abs(d.x) * e.y * e.z + Math.Abs(d.y) * e.x * e.z + Math.Abs(d.z) * e.x * e.y);
-            foreach (ModuleParachute c in p.FindModulesImplementing<ModuleParachute>())
-                area += (c.deploymentState == ModuleParachute.deploymentStates.DEPLOYED ? ChuteFullArea
-                      : c.deploymentState == ModuleParachute.deploymentStates.SEMIDEPLOYED ? ChuteSemiArea : 0) / DragCoefficient;
-            force -= dir * (q * DragCoefficient * area / 1000);
+            force -= dir * PartDrag(v, p, dir, speed);
 
             foreach (ModuleLiftingSurface s in p.FindModulesImplementing<ModuleLiftingSurface>())
             {
@@ -452,6 +488,45 @@ internal static class FlightPhysics
             }
         }
         return force;
+    }
+
+    // The drag on a part moving through the air along dir, in kN, as KSP's air has it: its area across the flow, less
+    // what the part fastened on the face the air meets covers (as KSP occludes a part's drag cube at its nodes), times
+    // a face's drag by Mach and the drag multipliers and pseudo-Reynolds curve that PhysicsGlobals hands the mod to
+    // predict with; an open chute adds its own drag area.
+    internal static double PartDrag(Vessel v, Part p, Vector3d dir, double speed)
+    {
+        double area = Across(v, p, dir);
+        Vector3d d = QuaternionD.Inverse(PartRot(v, p)) * dir;
+        foreach (AttachNode n in p.attachNodes)
+        {
+            double ahead = Vector3d.Dot(d, (Vector3d)n.orientation);
+            if (ahead > 0 && n.attachedPart != null && n.attachedPart.vessel == v) area -= ahead * Math.Min(area, Across(v, n.attachedPart, dir));
+        }
+        double cd = PhysicsGlobals.DragCurveMultiplier.Evaluate((float)v.mach) * PhysicsGlobals.DragCubeMultiplier
+            * PhysicsGlobals.DragMultiplier * PhysicsGlobals.DragCurvePseudoReynolds.Evaluate((float)(v.atmDensity * speed));
+        double chutes = 0;
+        foreach (ModuleParachute c in p.FindModulesImplementing<ModuleParachute>())
+            chutes += c.deploymentState == ModuleParachute.deploymentStates.DEPLOYED ? ChuteFullArea
+                : c.deploymentState == ModuleParachute.deploymentStates.SEMIDEPLOYED ? ChuteSemiArea : 0;
+        return 0.5 * v.atmDensity * speed * speed * (Math.Max(0, area) * cd + chutes) / 1000;
+    }
+
+    // A part's area across the flow: half what its model's faces show it, exact for the stand-in's convex boxes and
+    // cylinders; its box's without a model.
+    static double Across(Vessel v, Part p, Vector3d dir)
+    {
+        Vector3d d = QuaternionD.Inverse(PartRot(v, p)) * dir;
+        List<Vector3> faces;
+        if (!v.faces.TryGetValue(p, out faces)) v.faces[p] = faces = Faces(p);
+        if (faces.Count == 0)
+        {
+            Vector3 e = BoxOf(v, p).extents;
+            return 4 * (Math.Abs(d.x) * e.y * e.z + Math.Abs(d.y) * e.x * e.z + Math.Abs(d.z) * e.x * e.y);
+        }
+        double area = 0;
+        foreach (Vector3 f in faces) area += Math.Abs(Vector3d.Dot(d, (Vector3d)f));
+        return area / 2;
     }
 
     // An armed chute half opens once the air is thick enough, and fully near the ground.

@@ -263,6 +263,9 @@ public static class PhysicsGlobals
 {
     public const double KpaToAtmospheres = 1 / 101.325;
     public static float LiftMultiplier = 0.036f, DragMultiplier = 8f, DragCubeMultiplier = 0.1f, JointBreakForceFactor = 20f;
+    // A blunt face's drag by Mach number: it rises through the sound barrier as the shock forms and eases off at
+    // hypersonic speed.
+    public static FloatCurve DragCurveMultiplier = Curve(0, 1, 0.8f, 1.05f, 1.1f, 1.5f, 2, 1.3f, 5, 1.15f, 25, 1.1f);
     public static FloatCurve DragCurvePseudoReynolds = Curve(0, 4, 0.0001f, 3, 0.01f, 2, 0.1f, 1.2f, 1, 1, 100, 0.95f, 10000, 0.9f);
 
     // Keys as time, value pairs.
