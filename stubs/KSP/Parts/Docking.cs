@@ -55,6 +55,7 @@ public class ModuleDockingNode : PartModule, ITargetable
     // The attach node on the port's face: a part fastened there in the editor makes the port PreAttached.
     [KSPField]
     public string referenceAttachNode = "";
+    AttachNode Face => part.attachNodes.Find(n => n.id == referenceAttachNode);
 
     // From the part's cfg, or from a save: there also the state it was in, the part it is docked to (by its place in
     // the vessel, found once the vessel is whole) and the vessel its side was.
@@ -106,7 +107,7 @@ public class ModuleDockingNode : PartModule, ITargetable
             partner = -1;
         }
         // Fastened face to face in the editor: PreAttached until decoupled, then clear of the other part first.
-        AttachNode face = part.attachNodes.Find(n => n.id == referenceAttachNode);
+        AttachNode face = Face;
         bool covered = face != null && face.attachedPart != null;
         if (fsm.CurrentState == st_ready && covered) Go(st_preattached, null);
         else if (fsm.CurrentState == st_preattached && !covered) Go(st_disengage, null);
@@ -297,7 +298,7 @@ public class ModuleDockingNode : PartModule, ITargetable
     [KSPEvent(guiName = "Decouple Node", guiActive = true)]
     public void Decouple()
     {
-        AttachNode face = part.attachNodes.Find(n => n.id == referenceAttachNode);
+        AttachNode face = Face;
         Part other = face != null ? face.attachedPart : null;
         if (fsm.CurrentState != st_preattached || other == null || vessel == null) { Undock(); return; }
         float push = undockEjectionForce * TimeWarp.fixedDeltaTime / 0.1f;
