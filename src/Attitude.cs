@@ -19,7 +19,7 @@ namespace AIBridge.Pilot
         private double gearOffset = 1.5;
         private double gearAge = -1e9, touchdownUT = -1, floatingSince = -1, steadySince = -1;
         private bool circling;              // circling down round the approach fix to lose extra height
-        private double approachSpeed, startAltitude;
+        private double approachSpeed, startAltitude, minSpeed;
         // Along the ideal approach path: metres past the threshold (negative = out), and metres to one side.
         private double x, y;
         private double touchdownX;
@@ -50,7 +50,7 @@ namespace AIBridge.Pilot
                 approachSpeed = ApproachSpeed ?? (double.IsNaN(vs) ? 65 : OrbitMath.Clamp(1.2 * vs, 30, 140));
                 hold.Engage(v);
                 // A speed floor a little below the stall estimate.
-                hold.MinSpeed = double.IsNaN(vs) ? 0 : 0.85 * vs;
+                hold.MinSpeed = minSpeed = double.IsNaN(vs) ? 0 : 0.85 * vs;
                 if (v.LandedOrSplashed) { Fail("the aircraft is already on the ground"); return; }
             }
             if (!v.IsControllable) { Fail("lost control of the aircraft"); return; }
@@ -244,6 +244,7 @@ namespace AIBridge.Pilot
             attempts++;
             state = State.GoAround;
             ap.Plane.Engage(v);
+            ap.Plane.MinSpeed = minSpeed;       // the flare's zero floor does not carry into the next approach
             ap.Log.Add("going around: " + why);
         }
 

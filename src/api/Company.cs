@@ -186,7 +186,7 @@ namespace AIBridge.Api
             if (!unseen && !busy && aiSaidAt > Mathf.Max(askedAt, beganAt) && t - Mathf.Max(aiDidAt, aiSaidAt) > 0.75f * Every) { End(); return; }
             if (!On || t - Mathf.Max(saidAt, beganAt) < Every) return;
             string line = Line(t, busy);
-            if (line == null) { End(); return; }
+            if (line == null) { if (!busy) End(); return; }   // silent while calls are in flight, still at work
             Say(line);
         }
 

@@ -265,6 +265,8 @@ namespace AIBridge.Tests
             game.Obj("control", P("throttle", 1, "stage", true));
             Until(x => (string)x["situation"] == "FLYING", "lift-off");
             Assert.Equal("The vessel must be landed or splashed down to be recovered (it is FLYING).", game.Error("recover"));
+            Assert.Equal("'to' must be launch or editor.", game.Error("revert", P("to", "orbit")));
+            Assert.Equal(1.0, N(D(game.Obj("vessel"), "propulsion"), "throttle"));   // a refused revert leaves the controls as they were
 
             var v = game.Obj("revert", P("to", "launch"));
             Assert.Equal("PRELAUNCH", v["situation"]);

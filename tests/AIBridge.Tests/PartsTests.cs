@@ -144,6 +144,11 @@ namespace AIBridge.Tests
         [Fact]
         public void StructureEstimatesInTheEditorAndMeasuresLoadsAndBreaksInFlight()
         {
+            // A lone capsule's heat is its root part's, and the worst so far takes it in.
+            Build("Pod", new List<object> { Part("mk1pod.v2", "pod") }, true);
+            var pod = Until("structure", x => x.ContainsKey("worst_so_far"), "a sample");
+            Assert.Equal(N(D(pod, "heat"), "hottest_percent_of_limit"), N(D(pod, "worst_so_far"), "heat_percent_of_limit"));
+
             Build("Loads", Capsule);
             var est = game.Obj("structure");
             Assert.Equal(false, est["measured"]);

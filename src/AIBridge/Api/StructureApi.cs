@@ -90,14 +90,14 @@ namespace AIBridge.Api
                     double share = Share(link);
                     if (share > worst.Joint) { worst.Joint = share; worst.JointWhere = Between(p); worst.JointAt = now; }
                 }
+                double heat = HeatShare(p);
+                if (heat > worst.Heat) { worst.Heat = heat; worst.HeatWhere = p.partInfo.title; worst.HeatAt = now; }
                 if (p == root || p.parent == null) continue;
                 if (Moves(p)) continue;   // a hinge or a wheel is bent by design
                 float bend = Bend(p, rootBack);
                 if (bend > worst.Bend) { worst.Bend = bend; worst.BendWhere = Between(p); worst.BendAt = now; }
                 float sway = (root.transform.InverseTransformPoint(p.transform.position) - p.orgPos).magnitude;
                 if (sway > worst.Sway) { worst.Sway = sway; worst.SwayAt = now; }
-                double heat = HeatShare(p);
-                if (heat > worst.Heat) { worst.Heat = heat; worst.HeatWhere = p.partInfo.title; worst.HeatAt = now; }
             }
             if (v.geeForce > worst.G) { worst.G = v.geeForce; worst.GAt = now; }
             double pressure = v.staticPressurekPa + v.dynamicPressurekPa;
@@ -134,7 +134,7 @@ namespace AIBridge.Api
                 float torqueNow = j.currentTorque.magnitude;
                 double byForce = j.breakForce > 0 && !float.IsInfinity(j.breakForce) ? forceNow / j.breakForce : 0;
                 double byTorque = j.breakTorque > 0 && !float.IsInfinity(j.breakTorque) ? torqueNow / j.breakTorque : 0;
-                if (byForce > 0.02 || byTorque > 0.02) atStop = true;
+                if (byDistance > 0.98) atStop = true;
                 worst = Math.Max(worst, Math.Max(byDistance, Math.Max(byForce, byTorque)));
             }
             return worst;

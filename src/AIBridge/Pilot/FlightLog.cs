@@ -156,7 +156,7 @@ namespace AIBridge.Pilot
         {
             // onLaunch also fires when a flight is loaded; ignore loads so a "lift-off" isn't logged on scene entry
             Vessel v = FlightGlobals.ActiveVessel;
-            if (v != null && v.radarAltitude > 500 && v.missionTime > 30) return;
+            if (v != null && (v.radarAltitude > 500 || v.missionTime > 30)) return;
             Add("lift-off");
         }
     }

@@ -19,6 +19,7 @@ namespace AIBridge.Pilot
         public static double WingRating(Vessel v, out FloatCurve liftCurve)
         {
             liftCurve = null;
+            bool wing = false;
             double rating = 0;
             Vector3 drag = -v.ReferenceTransform.forward;
             foreach (Part p in v.parts)
@@ -32,8 +33,11 @@ namespace AIBridge.Pilot
                         : s.transformDir == ModuleLiftingSurface.TransformDir.Z ? t.forward
                         : t.right;
                     rating += s.deflectionLiftCoeff * Math.Abs(Vector3.Dot(n, drag));
-                    if (liftCurve == null && s.liftCurve != null && !(s is ModuleControlSurface))
+                    if (!wing && s.liftCurve != null && !(s is ModuleControlSurface))
+                    {
                         liftCurve = s.liftCurve;   // the wing's own curve rather than an elevon's
+                        wing = true;
+                    }
                     else if (liftCurve == null) liftCurve = s.liftCurve;
                 }
             return rating;

@@ -336,11 +336,11 @@ namespace AIBridge.Api
                 VesselAutopilot.AutopilotMode mode;
                 try { mode = (VesselAutopilot.AutopilotMode)Enum.Parse(typeof(VesselAutopilot.AutopilotMode), name, true); }
                 catch { throw new ApiException("Unknown sas_mode. Use: StabilityAssist, Prograde, Retrograde, Normal, Antinormal, RadialIn, RadialOut, Target, AntiTarget, Maneuver."); }
-                if (ap.Mode != Pilot.AttitudeMode.Off) ap.Mode = Pilot.AttitudeMode.Off;
-                v.ActionGroups.SetGroup(KSPActionGroup.SAS, true);
                 // the vessel may not be able to hold this mode
                 if (!v.Autopilot.CanSetMode(mode))
                     throw new ApiException("This vessel's pilot or probe core cannot hold " + mode.ToString() + ". Use the 'attitude' command instead; it works on any controllable vessel.");
+                if (ap.Mode != Pilot.AttitudeMode.Off) ap.Mode = Pilot.AttitudeMode.Off;
+                v.ActionGroups.SetGroup(KSPActionGroup.SAS, true);
                 v.Autopilot.SetMode(mode);
                 done.Add("SAS mode " + mode.ToString());
             }
@@ -483,12 +483,12 @@ namespace AIBridge.Api
         {
             Active();
             string to = (c.Args.Str("to", "launch") ?? "launch").ToLowerInvariant();
-            Pilot.Autopilot.I.Release("flight reverted", true);
 
             if (to == "launch")
             {
                 if (!FlightDriver.CanRevertToPostInit)
                     throw new ApiException("This flight cannot be reverted to launch (reverting is disabled, or the flight was resumed from a save).");
+                Pilot.Autopilot.I.Release("flight reverted", true);
                 host.Note("reverting flight to launch");
                 FlightDriver.RevertToLaunch();
                 yield return SceneWatch.WaitFor(GameScenes.FLIGHT, 180f);
@@ -499,6 +499,7 @@ namespace AIBridge.Api
             {
                 if (!FlightDriver.CanRevertToPrelaunch)
                     throw new ApiException("This flight cannot be reverted to the editor.");
+                Pilot.Autopilot.I.Release("flight reverted", true);
                 EditorFacility facility = to == "sph" ? EditorFacility.SPH
                     : to == "vab" ? EditorFacility.VAB
                     : (ShipConstruction.ShipType == EditorFacility.SPH ? EditorFacility.SPH : EditorFacility.VAB);

@@ -330,6 +330,7 @@ namespace AIBridge.Pilot
             Vessel v = FlightGlobals.ActiveVessel;
             // Released on ending, whatever the reason, so a failed dock does not leave RCS on.
             if (v != null && !rcsWasOn) v.ActionGroups.SetGroup(KSPActionGroup.RCS, false);
+            if (v != null && sasWasOn) v.ActionGroups.SetGroup(KSPActionGroup.SAS, true);
         }
     }
 }
