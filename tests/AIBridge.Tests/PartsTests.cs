@@ -174,8 +174,18 @@ namespace AIBridge.Tests
             s = Until("structure", x => x.ContainsKey("broken_in_this_flight"), "breaks", 120);
             var broke = L(s["broken_in_this_flight"]);
             Assert.Contains(broke, b => (string)b["part"] == "LV-T45 \"Swivel\" Liquid Fuel Engine" && N(b, "pulled_apart_percent") > 100);
+            int last = (int)N(game.Obj("events"), "last_event_id");
             Assert.Contains("structural failure at LV-T45 \"Swivel\" Liquid Fuel Engine",
                 L(game.Obj("events", P("since", 0))["events"]).Select(e => (string)e["event"]));
+
+            // Reverted, and broken sooner from lower down: the clock went back, and the failure is still told.
+            game.Obj("revert", P("to", "launch"));
+            game.Obj("control", P("throttle", 1, "stage", true));
+            Until("vessel", v => N(v, "altitude_m") > 650, "climb");
+            game.Obj("control", P("throttle", 0));
+            Until("structure", x => x.ContainsKey("broken_in_this_flight"), "breaks", 120);
+            Assert.Contains("structural failure at LV-T45 \"Swivel\" Liquid Fuel Engine",
+                L(game.Obj("events", P("since", last))["events"]).Select(e => (string)e["event"]));
         }
 
         [Fact]

@@ -217,7 +217,7 @@ namespace AIBridge.Pilot
             Vector3d velocityWanted = aim.normalized * cap;
             Vector3d need = (velocityWanted - relVel) / 1.2 + up * gravity;   // what to apply, gravity included
             double duty_fraction = need.magnitude / accel;
-            duty = Math.Min(1, duty + duty_fraction);
+            duty = Math.Min(1, duty) + Math.Min(1, duty_fraction);
             if (duty >= 1 && duty_fraction > 0.03) { duty -= 1; ctl.Jet = need.normalized; }
             else ctl.Jet = Vector3d.zero;
             if (distance < bestDistance - 0.2) { bestDistance = distance; bestUT = ut; }

@@ -135,7 +135,7 @@ namespace AIBridge.Pilot
             double ut = Planetarium.GetUniversalTime();
             if (Math.Abs(ut - lastStageUT) < 1.5 || joint.Host.FindModuleImplementing<ModuleWheelBase>() != null) return;
             // a decoupler sequence severs many joints at once — report the event once, not once per joint
-            if (ut - lastJointBreakUT < 1.0) return;
+            if (Math.Abs(ut - lastJointBreakUT) < 1.0) return;
             lastJointBreakUT = ut;
             Add("structural failure at " + joint.Host.partInfo.title);
         }

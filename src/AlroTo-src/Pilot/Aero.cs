@@ -258,6 +258,7 @@ namespace AIBridge.Pilot
             ThrottleSetting = 1;
             MinSpeed = 0;
             BankLimit = 30;
+            MaxPitch = 20;
             TerrainFloor = 0;
             terrainLogged = false;
             steepLogged = false;
