@@ -371,9 +371,9 @@ namespace AIBridge.Api
 
             // Stacking two parts whose nodes are different sizes is legal in
             // the .craft, so it is allowed, with a warning.
-            var engQualm = (PartCatalog.IsFairing(cp) && (childNode.id == "top" || Inner(childNode)))
+            var fairingNode = (PartCatalog.IsFairing(cp) && (childNode.id == "top" || Inner(childNode)))
                 || (PartCatalog.IsFairing(pp) && (node.id == "top" || Inner(node)));
-            if (node.size != childNode.size && !engQualm)
+            if (node.size != childNode.size && !fairingNode)
             {
                 Warnings.Add("'" + id + "' (" + info.title + ", node size " + childNode.size + ") is stacked on '" + parent.Id + "' node '" + node.id + "' (size " + node.size + "): diameters differ.");
             }
