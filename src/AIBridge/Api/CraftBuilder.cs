@@ -429,9 +429,9 @@ namespace AIBridge.Api
             Vector3 outdir;  // local, where the part sticks out from
             bool edge = false;
 
-            var angleDeg = radial.Has("angle");
+            var hasAngle = radial.Has("angle");
             var sideName = radial.Str("side", null);
-            if (angleDeg)
+            if (hasAngle)
             {
                 // Explicit angle around the parent's axis, from its front.
                 var a = (float)radial.Num("angle", 0) * Mathf.Deg2Rad;
