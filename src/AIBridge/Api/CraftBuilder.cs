@@ -591,12 +591,12 @@ namespace AIBridge.Api
             // attachment point.
             if (wantsOut)
             {
-                Vector3 arbitrary;
-                if (!worldSides.TryGetValue(orient, out arbitrary))
+                Vector3 towards;
+                if (!worldSides.TryGetValue(orient, out towards))
                 {
                     throw new ApiException(where + ": orient must be out, down, up, left, right, front or back.");
                 }
-                var turn = Quaternion.FromToRotation(aim, arbitrary);
+                var turn = Quaternion.FromToRotation(aim, towards);
                 baseRot = turn * baseRot;
                 basePos = attachPoint + turn * (basePos - attachPoint);
             }
