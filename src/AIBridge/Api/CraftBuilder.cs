@@ -683,8 +683,8 @@ namespace AIBridge.Api
                 parent = parent.Parent;
             }
 
-            var left = (root.Rot * Vector3.right).normalized;
-            Vector3 Reflect(Vector3 v) { return v - 2f * Vector3.Dot(v, left) * left; }
+            var right = (root.Rot * Vector3.right).normalized;
+            Vector3 Reflect(Vector3 v) { return v - 2f * Vector3.Dot(v, right) * right; }
 
             var copy = NewPlaced(id, order, original.Info, spec);
             copy.Pos = parent.Pos + Reflect(original.Pos - parent.Pos);
