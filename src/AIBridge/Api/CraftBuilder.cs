@@ -779,9 +779,9 @@ namespace AIBridge.Api
             // 'to_height' places the end point on the target's own axis
             // (metres); without it the point level with the first end is used.
             var targetGeo = PartGeometry.For(target.Info);
-            var bloom = targetGeo.Bounds;
+            var targetBounds = targetGeo.Bounds;
             var wanted = e.Has("to_height") ? (float)e.Num("to_height", 0) : Vector3.Dot(c.Pos - target.Pos, up);
-            var along = Mathf.Clamp(wanted, bloom.min.y + Bin, bloom.max.y - Bin);
+            var along = Mathf.Clamp(wanted, targetBounds.min.y + Bin, targetBounds.max.y - Bin);
             var end = target.Pos + up * along;
             var dir = end - start;
             if (dir.sqrMagnitude < 1e-4f)
@@ -795,11 +795,11 @@ namespace AIBridge.Api
             var inv = Quaternion.Inverse(target.Rot);
             var anchor = end;
             var stopNormal = -dir;
-            Vector3 along2;
+            Vector3 hitPoint;
             Vector3 normal;
-            if (targetGeo.Raycast(inv * (c.Pos - target.Pos), inv * dir, out along2, out normal))
+            if (targetGeo.Raycast(inv * (c.Pos - target.Pos), inv * dir, out hitPoint, out normal))
             {
-                anchor = target.Pos + target.Rot * along2;
+                anchor = target.Pos + target.Rot * hitPoint;
                 stopNormal = (target.Rot * normal).normalized;
             }
 
