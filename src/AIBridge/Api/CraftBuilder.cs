@@ -1152,10 +1152,10 @@ namespace AIBridge.Api
                 var stage = new List<Placed>(chain);
                 foreach (var link in chain)
                 {
-                    List<Placed> radial;
-                    if (engines.TryGetValue(link, out radial))
+                    List<Placed> chainEngines;
+                    if (engines.TryGetValue(link, out chainEngines))
                     {
-                        stage.AddRange(radial);
+                        stage.AddRange(chainEngines);
                     }
                     List<Placed> thrown;
                     if (shellAt.TryGetValue(link, out thrown))
