@@ -1146,7 +1146,7 @@ namespace AIBridge.Api
                 }
             }
 
-            var firstBorn = rest.Count == 0;
+            var restStaged = rest.Count == 0;
             foreach (var chain in chains)
             {
                 var stage = new List<Placed>(chain);
@@ -1166,15 +1166,15 @@ namespace AIBridge.Api
                 }
 
                 // Unmatched fairings go with the first stack decoupler.
-                if (!firstBorn && IsStackDecoupler(chain[0]))
+                if (!restStaged && IsStackDecoupler(chain[0]))
                 {
                     stage.AddRange(rest);
-                    firstBorn = true;
+                    restStaged = true;
                 }
                 Firing.Add(stage);
             }
 
-            if (!firstBorn)
+            if (!restStaged)
             {
                 Firing.Add(rest);
             }
