@@ -1499,7 +1499,7 @@ namespace AIBridge.Api
             var fromBase = Quaternion.Inverse(p.Rot);
 
             Placed best = null;
-            var bestTop = float.MaxValue;
+            var bestLow = float.MaxValue;
             var bestHigh = 0f;
             foreach (var engine in above)
             {
@@ -1514,10 +1514,10 @@ namespace AIBridge.Api
                     lo = Mathf.Min(lo, v.x);
                     hi = Mathf.Max(hi, v.x);
                 }
-                if (lo < bestTop)
+                if (lo < bestLow)
                 {
                     best = engine;
-                    bestTop = lo;
+                    bestLow = lo;
                     bestHigh = hi;
                 }
             }
@@ -1539,7 +1539,7 @@ namespace AIBridge.Api
                 }
             }
             Placed stop = null;
-            var stopTop = float.MaxValue;
+            var stopLow = float.MaxValue;
             foreach (var q in above)
             {
                 if (q == best || belowEngine.Contains(q) || q.Prefab is CompoundPart)
@@ -1552,22 +1552,22 @@ namespace AIBridge.Api
                 {
                     lo = Mathf.Min(lo, v.x);
                 }
-                if (lo < bestHigh - 0.3f || lo >= stopTop)
+                if (lo < bestHigh - 0.3f || lo >= stopLow)
                 {
                     continue;
                 }
-                var top = 0f;
+                var width = 0f;
                 foreach (var v in pts)
                 {
                     if (v.x <= lo + 0.5f)
                     {
-                        top = Mathf.Max(top, v.y);
+                        width = Mathf.Max(width, v.y);
                     }
                 }
-                if (top >= 0.75f * m.baseRadius)
+                if (width >= 0.75f * m.baseRadius)
                 {
                     stop = q;
-                    stopTop = lo;
+                    stopLow = lo;
                 }
             }
             return stop;
