@@ -130,7 +130,7 @@ namespace AIBridge.Api
         public bool HasMesh => tris.Length >= 3;
 
         /// <summary>The readable mesh vertices, in the part's frame.</summary>
-        public Vector3[] Corners => verts;
+        public Vector3[] Vertices => verts;
 
         static bool Shown(Transform t, ref OutlineContext c)
         {
