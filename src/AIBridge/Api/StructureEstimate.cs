@@ -579,7 +579,7 @@ namespace AIBridge.Api
             var list = Below(root, ph.Present);
             var inTree = new HashSet<Part>(list);
 
-            double rp(Part p)
+            double resourceMass(Part p)
             {
                 DeltaVPartInfo d;
                 if (info != null && info.TryGetValue(p, out d))
@@ -611,7 +611,7 @@ namespace AIBridge.Api
                 enter[p] = clock++;
                 body[p] = p == root || p.PhysicsSignificance != 1 ? p : body[p.parent];
 
-                double m = p.mass + rp(p);
+                double m = p.mass + resourceMass(p);
                 Vector3d mx = (Vector3d)p.transform.position * m;
                 double th = ph.Firing.Contains(p) ? ThrustOf(p) : 0.0;
                 foreach (var ch in p.children)
@@ -716,7 +716,7 @@ namespace AIBridge.Api
                 bool allowed = true;
                 try { allowed = p.AllowAutoStruts(); } catch (Exception) { }
                 if (!allowed) continue;
-                Part target = AutoStrutTo(p, root, inTree, q => q.mass + rp(q));
+                Part target = AutoStrutTo(p, root, inTree, q => q.mass + resourceMass(q));
                 if (target == null || target == p) continue;
 
                 var group = new List<Part> { target };
