@@ -682,9 +682,9 @@ namespace AIBridge.Api
                 j.FarPushed = far > 1e-6 && near > 1e-6
                     ? thrust[p] / far <= (pushed - thrust[p]) / near
                     : far > 1e-6;
-                Vector3d far2 = (j.FarPushed ? moment[p] / far : (mom - moment[p]) / Math.Max(near, 1e-6)) - cp;
-                double along = Vector3d.Dot(far2, dir);
-                Vector3d side = far2 - along * dir;
+                Vector3d arm = (j.FarPushed ? moment[p] / far : (mom - moment[p]) / Math.Max(near, 1e-6)) - cp;
+                double along = Vector3d.Dot(arm, dir);
+                Vector3d side = arm - along * dir;
                 j.Moment = pushed > 0 ? j.Pull * Math.Abs(along) : 0.0;
                 j.ThrustMoment = pushed > 0 ? Vector3d.Cross(side, dir) * j.Pull : Vector3d.zero;
 
