@@ -208,16 +208,16 @@ namespace AIBridge.Api
 
             JObj rules = new JObj();
             bool joints = !CheatOptions.UnbreakableJoints;
-            bool braces = false, pressure = false;
+            bool gLimits = false, pressure = false;
             try
             {
                 GameParameters.AdvancedParams ap = HighLogic.CurrentGame.Parameters.CustomParams<GameParameters.AdvancedParams>();
-                braces = ap.GPartLimits;
+                gLimits = ap.GPartLimits;
                 pressure = ap.PressurePartLimits;
             }
             catch (Exception) { }
             rules.Add("joints_can_break", joints)
-                 .Add("parts_break_from_g_force", braces)
+                 .Add("parts_break_from_g_force", gLimits)
                  .Add("parts_break_from_pressure", pressure)
                  .Add("parts_break_from_heat", !CheatOptions.IgnoreMaxTemperature)
                  .Add("crash_damage", !CheatOptions.NoCrashDamage);
@@ -313,7 +313,7 @@ namespace AIBridge.Api
                 o.Add("g_force", new JObj()
                     .Add("now", R(v.geeForce, 2)).Add("lowest_limit", R(weakestG, 0))
                     .Add("of", weakestGWhere).Add("percent_of_limit", R(v.geeForce / weakestG * 100, 0))
-                    .Add("enforced", braces));
+                    .Add("enforced", gLimits));
             if (weakestPressureWhere != null)
             {
                 double now = v.staticPressurekPa + v.dynamicPressurekPa;
@@ -364,7 +364,7 @@ namespace AIBridge.Api
                 notes.Add("The craft has bent by " + R(bendness, 1) + " degrees at one joint. A rocket that bends like that steers badly (the engine no longer points through the centre of mass) and can fold up altogether: throttle down now, and stiffen that joint with struts or autostrut in the next design.");
             if (hottest >= 0.85 && !CheatOptions.IgnoreMaxTemperature)
                 notes.Add("A part is at " + R(hottest * 100, 0) + "% of the temperature that destroys it.");
-            if (braces && weakestGWhere != null && v.geeForce / weakestG >= 0.7)
+            if (gLimits && weakestGWhere != null && v.geeForce / weakestG >= 0.7)
                 notes.Add("G-force is at " + R(v.geeForce / weakestG * 100, 0) + "% of what '" + weakestGWhere + "' stands.");
             if (notes.Count > 0) o.Add("notes", notes);
             o.Add("how_to_read", "In this game a loaded joint gives like a stiff spring and breaks once it has been pulled out to a stop (1 m for most). percent_of_breaking is how far towards that stop the joint has been pulled, and bent_deg how far it is bent out of line. In ordinary flight a joint is pulled one to three percent and bent under a degree. A craft that is pulled several percent and bent several degrees is folding, and is usually destroyed by its own parts hitting one another long before any joint reaches its stop. Both change from moment to moment, so judge by worst_so_far.");
