@@ -220,9 +220,9 @@ namespace AIBridge.Api
 
                     try
                     {
-                        bool found;
-                        Ray col = EditorMarker_CoL.FindCoL(v.rootPart, vel, v.altitude, v.staticPressurekPa, v.atmDensity, out found);
-                        if (!found) o.Add("lift_of_wings_and_fins_behind_mass_centre_m", R(Vector3.Dot(v.CoM - col.origin, flying), 2));
+                        bool noLift;
+                        Ray col = EditorMarker_CoL.FindCoL(v.rootPart, vel, v.altitude, v.staticPressurekPa, v.atmDensity, out noLift);
+                        if (!noLift) o.Add("lift_of_wings_and_fins_behind_mass_centre_m", R(Vector3.Dot(v.CoM - col.origin, flying), 2));
                     }
                     catch (Exception) { }
                 }
@@ -305,9 +305,9 @@ namespace AIBridge.Api
             double pressure = FlightGlobals.getStaticPressure(100, home);
             double density = FlightGlobals.getAtmDensity(pressure, FlightGlobals.getExternalTemperature(100, home), home);
             var dir = (Vector3)(EditorLogic.VesselRotation * (Quaternion.AngleAxis(1f, root.transform.right) * Vector3.up) * 70);
-            bool any;
-            Ray c = EditorMarker_CoL.FindCoL(root, dir, 100, pressure, density, out any);
-            if (any) return false;
+            bool noLift;
+            Ray c = EditorMarker_CoL.FindCoL(root, dir, 100, pressure, density, out noLift);
+            if (noLift) return false;
             behind = Vector3.Dot(full - c.origin, up);
             behindEmpty = Vector3.Dot(empty - c.origin, up);
             return true;
