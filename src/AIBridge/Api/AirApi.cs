@@ -460,9 +460,9 @@ namespace AIBridge.Api
                     { nearest = body.orbit.PeR - home.Radius; farthest = body.orbit.ApR + home.Radius; }
                     else if (body.referenceBody == home.referenceBody && home.orbit != null)
                     {
-                        Orbit none = home.orbit, other = body.orbit;
-                        nearest = other.semiMajorAxis > none.semiMajorAxis ? other.PeR - none.ApR : none.PeR - other.ApR;
-                        farthest = other.ApR + none.ApR;
+                        Orbit homeOrbit = home.orbit, other = body.orbit;
+                        nearest = other.semiMajorAxis > homeOrbit.semiMajorAxis ? other.PeR - homeOrbit.ApR : homeOrbit.PeR - other.ApR;
+                        farthest = other.ApR + homeOrbit.ApR;
                         if (nearest < 0) nearest = 0;
                     }
                     else continue;
