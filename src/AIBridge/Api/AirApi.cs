@@ -466,11 +466,11 @@ namespace AIBridge.Api
                         if (nearest < 0) nearest = 0;
                     }
                     else continue;
-                    double heard = Signal(nearest, reach), behind = Signal(farthest, reach);
+                    double heard = Signal(nearest, reach), atFarthest = Signal(farthest, reach);
                     ws.Add(new JObj().Add("world", body.displayName.LocalizeRemoveGender())
                         .Add("nearest", Far(nearest)).Add("signal_at_nearest", R(heard, 2))
-                        .Add("farthest", Far(farthest)).Add("signal_at_farthest", R(behind, 2))
-                        .Add("heard", behind > 0 ? "always" : (heard > 0 ? "only when near" : "never")));
+                        .Add("farthest", Far(farthest)).Add("signal_at_farthest", R(atFarthest, 2))
+                        .Add("heard", atFarthest > 0 ? "always" : (heard > 0 ? "only when near" : "never")));
                 }
                 b.Add("heard_from", ws);
                 b.Add("heard_from_note", "Straight to the tracking station, from the world itself or close by it (a moon of it counts as its world). A relay nearer by, or more aerials that add up, changes it. The game also loses the signal when a world is in the way.");
