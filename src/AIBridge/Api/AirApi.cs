@@ -328,15 +328,15 @@ namespace AIBridge.Api
         /// best single aerial if that is more.</summary>
         static double Together(List<Aerial> aerials, bool relayOnly)
         {
-            double best = 0, paired = 0, sum = 0, denom = 0;
+            double best = 0, paired = 0, sum = 0, weighted = 0;
             foreach (Aerial a in aerials)
             {
                 if (!a.Works || (a.Kind == "internal" && relayOnly)) continue;
                 if (relayOnly && a.Kind != "relay") continue;
                 best = Math.Max(best, a.Power);
-                if (a.Combines) { paired = Math.Max(paired, a.Power); sum += a.Power; denom += a.Power * a.Exponent; }
+                if (a.Combines) { paired = Math.Max(paired, a.Power); sum += a.Power; weighted += a.Power * a.Exponent; }
             }
-            double combined = paired > 0 ? paired * Math.Pow(sum / paired, denom / sum) : 0;
+            double combined = paired > 0 ? paired * Math.Pow(sum / paired, weighted / sum) : 0;
             return Math.Max(best, combined);
         }
 
