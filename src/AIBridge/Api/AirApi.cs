@@ -296,8 +296,8 @@ namespace AIBridge.Api
             foreach (Part q in ship.parts)
             {
                 Vector3 w = q.transform.position + q.transform.rotation * q.CoMOffset;
-                float li = q.mass + q.GetResourceMass();
-                full += w * li; mf += li;
+                float wet = q.mass + q.GetResourceMass();
+                full += w * wet; mf += wet;
                 empty += w * q.mass; me += q.mass;
             }
             if (mf <= 0 || me <= 0) return false;
