@@ -304,7 +304,7 @@ namespace AIBridge.Api
             full /= mf; empty /= me;
             double pressure = FlightGlobals.getStaticPressure(100, home);
             double density = FlightGlobals.getAtmDensity(pressure, FlightGlobals.getExternalTemperature(100, home), home);
-            var dir = (Vector3)(EditorLogic.VesselRotation * (Quaternion.AngleAxis(1f, root.transform.right) * Vector3.up) * 70);
+            var dir = EditorLogic.VesselRotation * (Quaternion.AngleAxis(1f, root.transform.right) * Vector3.up) * 70;
             bool noLift;
             Ray c = EditorMarker_CoL.FindCoL(root, dir, 100, pressure, density, out noLift);
             if (noLift) return false;
