@@ -136,10 +136,10 @@ namespace AIBridge.Pilot
 					if (directionFrozen) { ap.FixedDirection = burnDirection; ap.SetAttitude(AttitudeMode.Fixed); }
 					else ap.SetAttitude(AttitudeMode.Maneuver);
 
-					double thrust, isp, acc;
+					double thrust, currentThrust, isp;
 					int n;
-					int mode;
-					Guidance.EngineStats(v, out thrust, out isp, out acc, out n, out mode);
+					int flamedOut;
+					Guidance.EngineStats(v, out thrust, out currentThrust, out isp, out n, out flamedOut);
 					double accNow = thrust / Math.Max(1e-6, v.totalMass);
 					bool alignedEnough = double.IsNaN(ap.AngleError) || ap.AngleError < (remaining > 20d ? 20d : 45d);
 					double minThrottle = OrbitMath.Clamp(0.25 / Math.Max(0.1, accNow), 0.002, 0.02);
