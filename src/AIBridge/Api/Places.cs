@@ -107,8 +107,8 @@ namespace AIBridge.Api
         public static bool Pad(out double lat, out double lon)
         {
             if (StockCentre()) { lat = StockPad[0]; lon = StockPad[1]; return true; }
-            double a, o;
-            return Facility("LaunchPad", "LaunchPad", out lat, out lon, out a, out o);
+            double alt, hd;
+            return Facility("LaunchPad", "LaunchPad", out lat, out lon, out alt, out hd);
         }
 
         /// <summary>
