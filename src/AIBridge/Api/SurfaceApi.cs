@@ -115,15 +115,15 @@ namespace AIBridge.Api
 
         private static Runway ResolveRunway(Args a, Vessel v)
         {
-            var objj = a.Obj("runway");
-            if (objj != null)
+            var custom = a.Obj("runway");
+            if (custom != null)
             {
-                if (!objj.Has("lat") || !objj.Has("lon") || !objj.Has("heading"))
+                if (!custom.Has("lat") || !custom.Has("lon") || !custom.Has("heading"))
                     throw new ApiException("A custom runway needs lat, lon (where to touch down) and heading (the direction of landing); altitude_m, length_m and width_m are optional.");
-                var r = new Runway { Name = objj.Str("name", "the strip"), Lat = objj.Num("lat", 0), Lon = NormLon(objj.Num("lon", 0)), Heading = ((objj.Num("heading", 0) % 360) + 360) % 360 };
-                r.Altitude = objj.Has("altitude_m") ? objj.Num("altitude_m", 0) : Math.Max(0, v.mainBody.TerrainAltitude(r.Lat, r.Lon, true));
-                r.Length = objj.Num("length_m", 2000);
-                r.Width = objj.Num("width_m", 60);
+                var r = new Runway { Name = custom.Str("name", "the strip"), Lat = custom.Num("lat", 0), Lon = NormLon(custom.Num("lon", 0)), Heading = ((custom.Num("heading", 0) % 360) + 360) % 360 };
+                r.Altitude = custom.Has("altitude_m") ? custom.Num("altitude_m", 0) : Math.Max(0, v.mainBody.TerrainAltitude(r.Lat, r.Lon, true));
+                r.Length = custom.Num("length_m", 2000);
+                r.Width = custom.Num("width_m", 60);
                 return r;
             }
             string name = (a.Str("runway", null) ?? "ksc").Trim().ToLowerInvariant().Replace(" ", "_").Replace("-", "_");
