@@ -227,12 +227,12 @@ namespace AIBridge.Api
                     if (f != null) return Math.Abs(f.PeR - desired);
                 }
                 // No encounter yet: score how close the post-burn coast gets.
-                Orbit heliocentric = node.nextPatch;
-                if (heliocentric == null) return 1e15;
-                double span = heliocentric.eccentricity < 1
-                    ? heliocentric.period
+                Orbit coast = node.nextPatch;
+                if (coast == null) return 1e15;
+                double span = coast.eccentricity < 1
+                    ? coast.period
                     : transferTime * 2;
-                double miss = OrbitMath.ClosestApproach(heliocentric, o2, x[0],
+                double miss = OrbitMath.ClosestApproach(coast, o2, x[0],
                     Math.Min(span, transferTime * 1.6), out _);
                 return targetBody != null ? 1e10 + miss : Math.Max(0, miss - desired);
             };
