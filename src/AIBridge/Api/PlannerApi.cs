@@ -324,14 +324,14 @@ namespace AIBridge.Api
                 double rc = rT_rel.magnitude;       // node radius on the old orbit
                 double vc = vT_rel.magnitude;       // and speed where we burn
 
-                // The target needs Ut to reach the burn point after `sign` laps;
+                // The target needs Ut to reach the burn point after `laps` laps;
                 // we must fit k of our own orbits into that time. The period
                 // fixes the new semi-major axis, and vis-viva the speed at rc.
                 for (int k = 1; k <= 8; k++)
                 {
-                    foreach (int sign in new[] { k, k + 1 })
+                    foreach (int laps in new[] { k, k + 1 })
                     {
-                        double Ut = (Math.PI * 2 * sign - theta0) / nT;
+                        double Ut = (Math.PI * 2 * laps - theta0) / nT;
                         if (Ut <= 0) continue;
                         double P = Ut / k;                                 // lap period wanted
                         double aT = Math.Pow(mu * (P / (2 * Math.PI)) * (P / (2 * Math.PI)), 1.0 / 3.0);
