@@ -602,8 +602,8 @@ namespace AIBridge.Api
             double vInfNeeded = OrbitMath.CircularSpeed(parent, rMoon) -
                                 OrbitMath.SpeedAt(parent, rMoon, (rMoon + desired) / 2);
             double a = o1.semiMajorAxis;
-            double r = Math.Abs(vInfNeeded);
-            double v0 = Math.Sqrt(r * r + 2 * mu / a);
+            double vInf = Math.Abs(vInfNeeded);
+            double v0 = Math.Sqrt(vInf * vInf + 2 * mu / a);
             double dvGuess = v0 - OrbitMath.CircularSpeed(moon, a);
 
             ClearNodes(solver);
