@@ -693,12 +693,12 @@ namespace AIBridge.Api
                 while (ut < now + 30) ut += o1.period;
                 Vector3d p = o1.getRelativePositionAtUT(ut);
                 Vector3d v1 = o1.getOrbitalVelocityAtUT(ut);
-                Vector3d vPlan = UnityEngine.QuaternionD.AngleAxis(incl, p.normalized) * v1;
+                Vector3d vPlus = UnityEngine.QuaternionD.AngleAxis(incl, p.normalized) * v1;
                 Vector3d vMinus = UnityEngine.QuaternionD.AngleAxis(-incl, p.normalized) * v1;
-                Vector3d choose = Vector3d.Angle(Vector3d.Cross(p, vPlan),
+                Vector3d choose = Vector3d.Angle(Vector3d.Cross(p, vPlus),
                         n2 * Vector3d.Dot(Vector3d.Cross(p, v1), n1)) <
                     Vector3d.Angle(Vector3d.Cross(p, vMinus),
-                        n2 * Vector3d.Dot(Vector3d.Cross(p, v1), n1)) ? vPlan : vMinus;
+                        n2 * Vector3d.Dot(Vector3d.Cross(p, v1), n1)) ? vPlus : vMinus;
                 Vector3d dvEcl = (choose - v1).xzy;   // engine coordinates
                 bool pick;
                 if (at == "highest" || at == "cheapest") { pick = p.magnitude > bestRadius; if (pick) bestRadius = p.magnitude; }
