@@ -706,10 +706,10 @@ namespace AIBridge.Api
                 if (pick) { tBest = ut; dvBest = dvEcl; }
             }
             ClearNodes(solver);
-            var matchT = solver.AddManeuverNode(tBest);
-            matchT.DeltaV = OrbitMath.ToNode(o1, tBest, dvBest);
+            var node = solver.AddManeuverNode(tBest);
+            node.DeltaV = OrbitMath.ToNode(o1, tBest, dvBest);
             solver.UpdateFlightPlan();
-            host.Note($"planned plane match: {Math.Round(matchT.DeltaV.magnitude, 1)} m/s");
+            host.Note($"planned plane match: {Math.Round(node.DeltaV.magnitude, 1)} m/s");
             c.Result = new JObj()
                 .Add("relative_inclination_deg", Math.Round(incl, 3))
                 .Add("nodes", NavApi.Nodes(v));
