@@ -152,9 +152,9 @@ namespace AIBridge.Api
                 p.HasTarget = true; p.TargetLat = s.Lat; p.TargetLon = s.Lon; p.TargetLabel = s.Label;
 
                 double target = Math.Max(0, body.TerrainAltitude(s.Lat, s.Lon, true));
-                bool descending = v.orbit.eccentricity < 1 && v.orbit.PeA > target + 4000;
+                bool orbiting = v.orbit.eccentricity < 1 && v.orbit.PeA > target + 4000;
 
-                if (descending && a.Bool("deorbit", true))
+                if (orbiting && a.Bool("deorbit", true))
                 {
                     var plan0 = LandingPlanner.Plan(v, s.Lat, s.Lon, OrbitMath.Clamp(a.Num("clearance_m", 2500), 800, 20000));
                     var node = ReplaceNodes(v, plan0.UT, plan0.WorldDv);
@@ -179,7 +179,7 @@ namespace AIBridge.Api
                         if (avail < need) plan.Add("warning", "This vessel probably does not have the delta-v for the landing.");
                     }
                 }
-                else if (!descending)
+                else if (!orbiting)
                 {
                     plan = new JObj().Add("note", "Already on the way down: steering for the target with the braking burn only.");
                 }
