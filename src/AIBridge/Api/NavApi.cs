@@ -170,7 +170,7 @@ namespace AIBridge.Api
                         .Add("target_terrain_altitude_m", R(plan0.TerrainAltitude, 0))
                         .Add("predicted_track_miss_m", R(plan0.MissDistance, 0));
                     double need = node.DeltaV.magnitude + OrbitMath.CircularSpeed(body, body.Radius + plan0.PeriapsisAltitude) * 1.15
-                        + Math.Sqrt(2 * body.GeeASL * 9.80665 * Math.Max(0, (plan0.PeriapsisAltitude - plan0.TerrainAltitude)));
+                        + Math.Sqrt(2 * body.GeeASL * Guidance.G0 * Math.Max(0, (plan0.PeriapsisAltitude - plan0.TerrainAltitude)));
                     double avail = DvAvailable(v);
                     plan.Add("dv_needed_estimate", R(need, 0));
                     if (!double.IsNaN(avail))
@@ -243,7 +243,7 @@ namespace AIBridge.Api
                     {
                         double clear = OrbitMath.Clamp(a.Num("clearance_m", HasChutes(v) && p.UseChutes ? 2500 : 900), 300, 6000);
                         double braking = v0 * 1.4 / Math.Max(1, 0.8 * ReentryProgram.PotentialThrustAccel(v));
-                        double climb = OrbitMath.Clamp(0.5 * body.GeeASL * 9.80665 * braking * braking, 0, 4000);
+                        double climb = OrbitMath.Clamp(0.5 * body.GeeASL * Guidance.G0 * braking * braking, 0, 4000);
                         var powered = EntryPredictor.Aim(v, entry, spot.Lat, spot.Lon, peri, clear + climb);
                         if (powered != null)
                         {
@@ -944,7 +944,7 @@ namespace AIBridge.Api
                 d.Add("name", Places.Name(b));
                 if (b.orbit != null && b.referenceBody != null && b.referenceBody != b) d.Add("orbits", Places.Name(b.referenceBody));
                 d.Add("radius_m", R(b.Radius, 0));
-                d.Add("surface_gravity", R(b.GeeASL * 9.80665, 2));
+                d.Add("surface_gravity", R(b.GeeASL * Guidance.G0, 2));
                 d.Add("mu", b.gravParameter);
                 if (!double.IsInfinity(b.sphereOfInfluence)) d.Add("soi_m", R(b.sphereOfInfluence, 0));
                 d.Add("atmosphere_m", b.atmosphere ? b.atmosphereDepth : 0);
