@@ -646,9 +646,9 @@ namespace AIBridge.Api
             if (flameOut > 0) d.Add("engines_flamed_out", flameOut);
             var vdv = v.VesselDeltaV;
             if (vdv != null && vdv.IsReady) d.Add("dv_left", R(vdv.TotalDeltaVActual, 0));
-            var ap = Autopilot.I.Status();
+            var status = Autopilot.I.Status();
             if (Autopilot.I.Program != null) d.Add("autopilot", Autopilot.I.Program.Name + ": " + Autopilot.I.Program.Phase);
-            else if (ap["last_program"] != null) d.Add("last_program", ap["last_program"]);
+            else if (status["last_program"] != null) d.Add("last_program", status["last_program"]);
             string plan = SequenceApi.Summary();
             if (plan != null) d.Add("flight_plan", plan);
             return d;
