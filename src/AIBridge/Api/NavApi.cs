@@ -735,10 +735,10 @@ namespace AIBridge.Api
             var sun = Planetarium.fetch != null ? Planetarium.fetch.Sun : null;
             if (body == null) return 0;
             double spin = body.rotates && body.rotationPeriod != 0 ? 2 * Math.PI / body.rotationPeriod : 0;
-            var star = body;
-            while (star.referenceBody != null && star.referenceBody != sun && star.referenceBody != star) star = star.referenceBody;
-            double year = star != sun && star.orbit != null ? star.orbit.period : 0;
-            double dir = star.orbit != null && Math.Cos(star.orbit.inclination * Math.PI / 180) < 0 ? -1 : 1;
+            var planet = body;
+            while (planet.referenceBody != null && planet.referenceBody != sun && planet.referenceBody != planet) planet = planet.referenceBody;
+            double year = planet != sun && planet.orbit != null ? planet.orbit.period : 0;
+            double dir = planet.orbit != null && Math.Cos(planet.orbit.inclination * Math.PI / 180) < 0 ? -1 : 1;
             return spin - (year > 0 ? dir * 2 * Math.PI / year : 0);
         }
 
