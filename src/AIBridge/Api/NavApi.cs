@@ -367,8 +367,7 @@ namespace AIBridge.Api
             var result = new JObj().Add("target", target.GetName()).Add("closest_distance_m", R(ca, 0))
                                    .Add("in_s", R(caUT - Planetarium.GetUniversalTime(), 0))
                                    .Add("relative_speed", R(relative));
-            var cb = target as CelestialBody;
-            if (cb != null) result.Add("note", ca < cb.sphereOfInfluence ? "passes inside its sphere of influence" : "misses its sphere of influence (" + R(cb.sphereOfInfluence, 0) + " m)");
+            if (body != null) result.Add("note", ca < body.sphereOfInfluence ? "passes inside its sphere of influence" : "misses its sphere of influence (" + R(body.sphereOfInfluence, 0) + " m)");
             return result;
         }
 
