@@ -425,7 +425,7 @@ namespace AIBridge.Api
 			{
 				var dry = part.mass;
 				var wet = part.mass + part.GetResourceMass();
-				var money = (float)part.partInfo.cost + part.GetModuleCosts(part.partInfo.cost, ModifierStagingSituation.DEFAULT);
+				var money = part.partInfo.cost + part.GetModuleCosts(part.partInfo.cost, ModifierStagingSituation.DEFAULT);
 				foreach (PartResource r in part.Resources)
 					money -= (float)((r.maxAmount - r.amount) * r.info.unitCost);
 				float[] row;
