@@ -95,8 +95,7 @@ namespace AIBridge.Api
         // A part's own visual representation, its 'model' child: what grows into view.
         private static Transform Looks(Part p)
         {
-            Transform t = p.transform.Find("model");
-            return t != null ? t : null;
+            return p.transform.Find("model");
         }
 
         private static readonly Dictionary<Transform, Vector3> sized = new Dictionary<Transform, Vector3>();
