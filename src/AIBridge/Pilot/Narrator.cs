@@ -152,7 +152,7 @@ namespace AIBridge.Pilot
                     { Say("Autopilot disengaged.", Chatty, Normal, 10, "released", 5); }
                     return;
                 }
-                Say("Warning. " + Sentence(p.Name + " failed: " + FirstClause(p.Result)), 3, 0, 25, "program-end", 1);
+                Say("Warning. " + Sentence(p.Name + " failed: " + FirstClause(p.Result)), 3, Quiet, 25, "program-end", 1);
                 return;
             }
             string line;
@@ -169,7 +169,7 @@ namespace AIBridge.Pilot
                 case "TakeoffProgram": line = null; break;
                 default:               line = Sentence(p.Name + " complete"); break;
             }
-            if (line != null) { Say(line, 2, 1, 20, "program-end", 1); }
+            if (line != null) { Say(line, 2, Normal, 20, "program-end", 1); }
         }
 
         // The game's own messages, read out as radio lines.
@@ -201,12 +201,12 @@ namespace AIBridge.Pilot
                 float now = Time.realtimeSinceStartup;
                 if (lostSince < 0 || now - lostSince > 6) { lostSince = now; lostParts = 0; }
                 lostParts++;
-                if (lostParts == 1) { Say("Warning. " + t.Substring(16) + " destroyed.", 3, 0, 10, "damage", 4); }
+                if (lostParts == 1) { Say("Warning. " + t.Substring(16) + " destroyed.", 3, Quiet, 10, "damage", 4); }
             }
             else if (t.StartsWith("crash: ", StringComparison.Ordinal))
-                { Say("Warning. Collision.", 3, 0, 8, "damage", 4); }
+                { Say("Warning. Collision.", 3, Quiet, 8, "damage", 4); }
             else if (t.StartsWith("crew member killed: ", StringComparison.Ordinal))
-                { Say("Warning. We have lost " + t.Substring(20) + ".", 3, 0, 30, null, 4); }
+                { Say("Warning. We have lost " + t.Substring(20) + ".", 3, Quiet, 30, null, 4); }
             else if (t.StartsWith("entered the sphere of influence of ", StringComparison.Ordinal))
             {
                 string body = t.Substring(35), left = null;
@@ -220,7 +220,7 @@ namespace AIBridge.Pilot
             else if (t.StartsWith("docked: ", StringComparison.Ordinal))
                 { Say("Docking confirmed.", 2, Quiet, 20, "docked", 8); }
             else if (t.StartsWith("structural failure at ", StringComparison.Ordinal))
-                { Say("Warning. Structural failure at the " + t.Substring(22) + ".", 3, 0, 12, "damage", 4); }
+                { Say("Warning. Structural failure at the " + t.Substring(22) + ".", 3, Quiet, 12, "damage", 4); }
             else if (t.StartsWith("autopilot released: ", StringComparison.Ordinal))
                 { Say("Autopilot disengaged.", Chatty, Normal, 10, "released", 5); }
             else if (t.StartsWith("flight plan '", StringComparison.Ordinal))
@@ -234,13 +234,13 @@ namespace AIBridge.Pilot
                     string why = outcome.Length > 8 ? outcome.Substring(8) : "";
                     int depth = why.IndexOfAny(new[] { '(', ':' });
                     if (depth > 0) { why = why.Substring(0, depth).Trim(); }
-                    Say("Warning. Flight plan failed" + (why.StartsWith("step", StringComparison.Ordinal) ? " at " + why : "") + ".", 3, 0, 30, "plan", 3);
+                    Say("Warning. Flight plan failed" + (why.StartsWith("step", StringComparison.Ordinal) ? " at " + why : "") + ".", 3, Quiet, 30, "plan", 3);
                 }
                 else if (outcome.StartsWith("aborted", StringComparison.Ordinal) || outcome.StartsWith("stopped", StringComparison.Ordinal))
                     { Say("Flight plan stopped.", Chatty, Normal, 20, "plan", 3); }
             }
             else if (t.StartsWith("warning: ", StringComparison.Ordinal))
-                { Say("Warning. " + Sentence(FirstClause(t.Substring(9), 200)), 3, 0, 20, null, 4); }
+                { Say("Warning. " + Sentence(FirstClause(t.Substring(9), 200)), 3, Quiet, 20, null, 4); }
             else if (t.StartsWith("airborne at ", StringComparison.Ordinal))
                 { Say("Airborne.", Chatty, Normal, 8, "airborne", 15); }
             else if (t.StartsWith("going around: ", StringComparison.Ordinal))
@@ -430,9 +430,9 @@ namespace AIBridge.Pilot
                     }
                 }
                 if (mission == null && radar > 0 && -v.verticalSpeed > 15 && radar / -v.verticalSpeed < 3.5 && v.srfSpeed > 20)
-                    { Say("Warning. Impact imminent.", 3, 1, 3, "impact", 8); }
+                    { Say("Warning. Impact imminent.", 3, Normal, 3, "impact", 8); }
                 if (mission == null && radar < 120 && v.srfSpeed < 160 && HasDeployableGear(v) && !Gear.IsDown(v))
-                    { Say("Warning. Landing gear is up.", 3, 1, 4, "gear", 20); }
+                    { Say("Warning. Landing gear is up.", 3, Normal, 4, "gear", 20); }
             }
             lastRadar = radar;
 
@@ -464,13 +464,13 @@ namespace AIBridge.Pilot
                 // Armed above 30 percent, so the 10 percent call is made once per drop.
                 if (fraction > 0.3) { fuelArmed = true; }
                 else if (fraction < 0.1 && fuelArmed && !moreStages)
-                    { fuelArmed = false; Say("Warning. Propellant at 10 percent.", 2, 0, 8, "fuel", 30); }
+                    { fuelArmed = false; Say("Warning. Propellant at 10 percent.", 2, Quiet, 8, "fuel", 30); }
             }
             else if (wasBurning)
             {
                 bool held = burningSince >= 0 && now - burningSince > 5;
                 if (flamedOut > 0 && !moreStages && v.ctrlState.mainThrottle > 0.01f)
-                    { Say("Warning. Propellant exhausted.", 3, 0, 10, "empty", 30); }
+                    { Say("Warning. Propellant exhausted.", 3, Quiet, 10, "empty", 30); }
                 else if (held && v.ctrlState.mainThrottle <= 0.01f && mission == null)
                     { Say("Engine cut-off.", Normal, Chatty, 4, "cutoff", 20); }
             }
@@ -492,7 +492,7 @@ namespace AIBridge.Pilot
                 double portion = charge / chargeMax;
                 if (portion > 0.25) { powerArmed = true; }
                 else if (portion < 0.1 && powerArmed)
-                    { powerArmed = false; Say("Warning. Electric charge below 10 percent.", 3, 0, 15, "power", 60); }
+                    { powerArmed = false; Say("Warning. Electric charge below 10 percent.", 3, Quiet, 15, "power", 60); }
             }
 
             // -- signal -------------------------------------------------------
@@ -509,14 +509,14 @@ namespace AIBridge.Pilot
                     wasConnected = connected;
                     connectionChangedAt = -1;
                     if (connected) { Say("Signal restored.", Normal, Normal, 10, "signal", 10); }
-                    else if (v.IsControllable) { Say("Signal lost.", 2, 1, 10, "signal", 10); }
-                    else { Say("Warning. Signal lost. No control.", 2, 1, 10, "signal", 10); }
+                    else if (v.IsControllable) { Say("Signal lost.", 2, Normal, 10, "signal", 10); }
+                    else { Say("Warning. Signal lost. No control.", 2, Normal, 10, "signal", 10); }
                 }
             }
 
             // -- parachutes ---------------------------------------------------
             CountChutes(v, out int open, out int full);
-            if (open > 0 && chutesOut == 0) { Say(open > 1 ? "Parachutes out." : "Parachute out.", 2, 0, 8, "chute", 10); }
+            if (open > 0 && chutesOut == 0) { Say(open > 1 ? "Parachutes out." : "Parachute out.", 2, Quiet, 8, "chute", 10); }
             if (full > 0 && chutesFull == 0) { Say(full > 1 ? "Parachutes fully open." : "Parachute fully open.", 2, Normal, 8, "chute-full", 10); }
             chutesOut = open; chutesFull = full;
 
@@ -531,7 +531,7 @@ namespace AIBridge.Pilot
                     double f = Math.Max(p.temperature / Math.Max(1, p.maxTemp), p.skinTemperature / Math.Max(1, p.skinMaxTemp));
                     if (f > worst) { worst = f; hottest = p; }
                 }
-                if (hottest != null) { Say("Warning. " + hottest.partInfo.title + " is overheating.", 3, 0, 6, "heat", 12); }
+                if (hottest != null) { Say("Warning. " + hottest.partInfo.title + " is overheating.", 3, Quiet, 6, "heat", 12); }
             }
 
             // -- g loading ----------------------------------------------------
@@ -569,7 +569,7 @@ namespace AIBridge.Pilot
             // three or more within the window are counted.
             if (lostSince >= 0 && now - lostSince > 2.5f)
             {
-                if (lostParts >= 3) { Say("We have lost " + lostParts + " parts.", 3, 0, 10, "lost-many", 5); }
+                if (lostParts >= 3) { Say("We have lost " + lostParts + " parts.", 3, Quiet, 10, "lost-many", 5); }
                 lostSince = -1; lostParts = 0;
             }
 
@@ -594,31 +594,31 @@ namespace AIBridge.Pilot
             bool wasDown = from == Vessel.Situations.LANDED || from == Vessel.Situations.SPLASHED || from == Vessel.Situations.PRELAUNCH;
             bool suitOrRover = v.isEVA || v.vesselType == VesselType.Rover;
             if (to == Vessel.Situations.LANDED)
-                { if (!wasDown && !suitOrRover) { Say(body.isHomeWorld ? "Touchdown." : "Touchdown on " + Place(body) + ".", 2, 0, 12, "down", 10); } }
+                { if (!wasDown && !suitOrRover) { Say(body.isHomeWorld ? "Touchdown." : "Touchdown on " + Place(body) + ".", 2, Quiet, 12, "down", 10); } }
             else if (to == Vessel.Situations.SPLASHED)
-                { if (!wasDown && !suitOrRover) { Say("Splashdown.", 2, 0, 12, "down", 10); } }
+                { if (!wasDown && !suitOrRover) { Say("Splashdown.", 2, Quiet, 12, "down", 10); } }
             else if (to == Vessel.Situations.FLYING)
             {
-                if (from == Vessel.Situations.LANDED || from == Vessel.Situations.SPLASHED) { if (!suitOrRover) { Say("Airborne.", 2, 1, 8, "airborne", 15); } }
-                else if (!wasDown) { Say("Atmospheric entry.", 2, 0, 15, "entry", 60); }
+                if (from == Vessel.Situations.LANDED || from == Vessel.Situations.SPLASHED) { if (!suitOrRover) { Say("Airborne.", 2, Normal, 8, "airborne", 15); } }
+                else if (!wasDown) { Say("Atmospheric entry.", 2, Quiet, 15, "entry", 60); }
             }
             else if (to == Vessel.Situations.SUB_ORBITAL)
             {
-                if (wasDown) { if (!suitOrRover) { Say("Lift-off.", 2, 0, 8, "liftoff", 10); } }
-                else if (from == Vessel.Situations.FLYING) { Say("We have left the atmosphere.", 2, 1, 15, "space", 60); }
+                if (wasDown) { if (!suitOrRover) { Say("Lift-off.", 2, Quiet, 8, "liftoff", 10); } }
+                else if (from == Vessel.Situations.FLYING) { Say("We have left the atmosphere.", 2, Normal, 15, "space", 60); }
                 else if (from == Vessel.Situations.ORBITING)
                     { Say("Periapsis is below the " + (body.atmosphere ? "atmosphere" : "surface") + ". We are coming down.", Normal, Normal, 15, "deorbit", 30); }
             }
             else if (to == Vessel.Situations.ORBITING)
             {
-                if (from == Vessel.Situations.ESCAPING) { Say("Capture confirmed. We are in orbit around " + Place(body) + ".", 2, 0, 30, "orbit", 20); }
+                if (from == Vessel.Situations.ESCAPING) { Say("Capture confirmed. We are in orbit around " + Place(body) + ".", 2, Quiet, 30, "orbit", 20); }
                 // Otherwise Watch announces the orbit once the engines stop.
                 else { orbitSince = Time.realtimeSinceStartup; }
             }
             else if (to == Vessel.Situations.ESCAPING)
             {
                 if (from == Vessel.Situations.ORBITING || from == Vessel.Situations.SUB_ORBITAL)
-                    { Say("Escape velocity. We are leaving " + Place(body) + ".", 2, 0, 30, "escape", 30); }
+                    { Say("Escape velocity. We are leaving " + Place(body) + ".", 2, Quiet, 30, "escape", 30); }
             }
         }
 
