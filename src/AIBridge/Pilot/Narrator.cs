@@ -232,8 +232,8 @@ namespace AIBridge.Pilot
                 else if (outcome.StartsWith("failed", StringComparison.Ordinal))
                 {
                     string why = outcome.Length > 8 ? outcome.Substring(8) : "";
-                    int depth = why.IndexOfAny(new[] { '(', ':' });
-                    if (depth > 0) { why = why.Substring(0, depth).Trim(); }
+                    int cut = why.IndexOfAny(new[] { '(', ':' });
+                    if (cut > 0) { why = why.Substring(0, cut).Trim(); }
                     Say("Warning. Flight plan failed" + (why.StartsWith("step", StringComparison.Ordinal) ? " at " + why : "") + ".", 3, Quiet, 30, "plan", 3);
                 }
                 else if (outcome.StartsWith("aborted", StringComparison.Ordinal) || outcome.StartsWith("stopped", StringComparison.Ordinal))
@@ -416,14 +416,14 @@ namespace AIBridge.Pilot
             {
                 // A plane in the air gets only the low calls, and only with its
                 // gear down or a landing program flying it.
-                bool ghosted = v.vesselType == VesselType.Plane && inAir;
+                bool planeInAir = v.vesselType == VesselType.Plane && inAir;
                 bool landing = mission is RunwayLandProgram || mission is LandProgram || mission is ReentryProgram;
                 for (int i = Heights.Length - 1; i >= 0; i--)
                 {
                     int h = Heights[i];
                     if (radar <= h && lastRadar > h)
                     {
-                        if (ghosted && (h > 500 || (!landing && !Gear.IsDown(v)))) { break; }
+                        if (planeInAir && (h > 500 || (!landing && !Gear.IsDown(v)))) { break; }
                         Say(HeightWords[i] + ".", Normal, Normal,
                             h >= 1000 ? 4 : 2.2f, "height" + h, 20);
                         break;
