@@ -47,10 +47,10 @@ namespace AIBridge.Api
             {
                 if (File.Exists(settingsFile))
                 {
-                    string[] b = File.ReadAllText(settingsFile).Trim().Split(' ');
-                    On = b[0] != "off";
+                    string[] words = File.ReadAllText(settingsFile).Trim().Split(' ');
+                    On = words[0] != "off";
                     float v;
-                    if (b.Length > 1 && float.TryParse(b[1], NumberStyles.Float, CultureInfo.InvariantCulture, out v)) Every = Mathf.Clamp(v, 8f, 120f);
+                    if (words.Length > 1 && float.TryParse(words[1], NumberStyles.Float, CultureInfo.InvariantCulture, out v)) Every = Mathf.Clamp(v, 8f, 120f);
                 }
             }
             catch (Exception) { }
