@@ -217,7 +217,7 @@ namespace AIBridge.Api
                 return own == 0 ? "The AI has your message. Nothing back from it yet."
                     : own == 1 ? "Still nothing from the AI: " + Seconds(wait) + "."
                     : own == 2 ? Seconds(wait) + " and nothing from the AI. It may have stopped: have a look at its window."
-                    : (string)null;
+                    : null;
             }
             string ship = null;
             try { ship = Autopilot.Describe(); } catch (Exception) { }
@@ -227,7 +227,7 @@ namespace AIBridge.Api
                 if (busy) return "The AI is still " + doing + ": " + Seconds(now - since) + "." + tail;
                 float gone = now - aiDidAt;
                 if (gone < 2.5f * Every) return "The AI is between commands: nothing new for " + Seconds(gone) + "." + tail;
-                return gone < 3.5f * Every ? "Nothing more from the AI for " + Seconds(gone) + ": it has finished or stopped. Its own window says which." : (string)null;
+                return gone < 3.5f * Every ? "Nothing more from the AI for " + Seconds(gone) + ": it has finished or stopped. Its own window says which." : null;
             }
             List<string> list = new List<string>();
             for (int i = Mathf.Max(0, did.Count - (busy ? 2 : 3)); i < did.Count; i++) if (did[i] != doing) list.Add(did[i]);
@@ -251,7 +251,7 @@ namespace AIBridge.Api
                 ScreenMessages.PostScreenMessage("<color=#86b6c8>" + line.Replace("<", "‹").Replace(">", "›") + "</color>", Mathf.Clamp(2.5f + 0.32f * line.Split(' ').Length, 4f, 10f), ScreenMessageStyle.UPPER_CENTER);
             }
             catch (Exception) { }
-            try { Autopilot.I.Narrator.Say(line, 1, 0, 8f, "company", 0f); } catch (Exception) { }
+            try { Autopilot.I.Narrator.Say(line, 1, Narrator.Quiet, 8f, "company", 0f); } catch (Exception) { }
             if (host != null) host.Note("bridge said: " + line, false);
         }
     }
