@@ -412,21 +412,21 @@ namespace AIBridge
 
             // A click outside the panel takes the cursor out of the text box and gives
             // the keyboard back to the game.
-            bool now = GUI.GetNameOfFocusedControl() == SayBox;
-            if (now && Event.current.type == EventType.MouseDown &&
+            bool typing = GUI.GetNameOfFocusedControl() == SayBox;
+            if (typing && Event.current.type == EventType.MouseDown &&
                 !new Rect(window.x, window.y, panelWide, panelHigh).Contains(Event.current.mousePosition))
-            { GUIUtility.keyboardControl = 0; now = false; }
-            TypingLocked(now);
+            { GUIUtility.keyboardControl = 0; typing = false; }
+            TypingLocked(typing);
         }
 
         // Moving the panel: done by hand, from the pointer, while the button is held.
         bool carried; Vector2 carriedBy;
         void Pointer()
         {
-            bool over = hudVisible && !interfaceHidden && panelHigh > 0 &&
+            bool onScreen = hudVisible && !interfaceHidden && panelHigh > 0 &&
                         HighLogic.LoadedScene != GameScenes.LOADING && HighLogic.LoadedScene != GameScenes.LOADINGBUFFER;
             var p = new Vector2(Input.mousePosition.x, Screen.height - Input.mousePosition.y);
-            if (carried && (!over || !Input.GetMouseButton(0))) carried = false;
+            if (carried && (!onScreen || !Input.GetMouseButton(0))) carried = false;
             if (carried)
             {
                 window.x = Mathf.Clamp(p.x - carriedBy.x, 0, Mathf.Max(0, Screen.width - panelWide));
