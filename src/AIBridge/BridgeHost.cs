@@ -434,7 +434,7 @@ namespace AIBridge
             }
             // The whole panel: typing holds the keyboard itself, this is the rest, so a
             // click on the panel is not also a click on the game underneath it.
-            bool grab = over && (carried || new Rect(window.x, window.y, panelWide, panelHigh).Contains(p));
+            bool grab = onScreen && (carried || new Rect(window.x, window.y, panelWide, panelHigh).Contains(p));
             bool held = InputLockManager.lockStack.ContainsKey(PanelLock);
             // Held while the pointer is over the panel or carrying it, let go as soon as not.
             if (grab && !held)
