@@ -74,9 +74,9 @@ namespace AIBridge.Pilot
                 {
                     // Waiting for thrust: stage until the launcher lifts off, at most four times.
                     if (liftoffStagings >= 4 || v.currentStage <= 0)
-                    { double n, idle, stageMass; int e, f; Guidance.EngineStats(v, out n, out idle, out stageMass, out e, out f);
-                      Fail("could not lift off (thrust " + System.Math.Round(n) + " kN for " + System.Math.Round(v.totalMass, 1) + " t; TWR "
-                           + System.Math.Round(n / (v.totalMass * Guidance.LocalGravity(v)), 2) + ")"); }
+                    { double maxThrust, currentThrust, isp; int e, f; Guidance.EngineStats(v, out maxThrust, out currentThrust, out isp, out e, out f);
+                      Fail("could not lift off (thrust " + System.Math.Round(maxThrust) + " kN for " + System.Math.Round(v.totalMass, 1) + " t; TWR "
+                           + System.Math.Round(maxThrust / (v.totalMass * Guidance.LocalGravity(v)), 2) + ")"); }
                     else if (KSP.UI.Screens.StageManager.CanSeparate)
                     {
                         ap.Stager.Fire(ap, "ignition");
@@ -216,8 +216,8 @@ namespace AIBridge.Pilot
                 ap.FixedDirection = (progradeH + up * correct).normalized;
                 ap.SetAttitude(AttitudeMode.Fixed);
 
-                double thrust, mass; double idleStage1; int threw, active;
-                Guidance.EngineStats(v, out thrust, out idleStage1, out mass, out threw, out active);
+                double thrust, isp; double currentThrust; int burning, flamedOut;
+                Guidance.EngineStats(v, out thrust, out currentThrust, out isp, out burning, out flamedOut);
                 double accel = thrust / System.Math.Max(1e-6, v.totalMass);
                 bool aligned = double.IsNaN(ap.AngleError) || ap.AngleError < 12;
                 ap.SetThrottle(aligned ? OrbitMath.Clamp(need / System.Math.Max(0.1, accel * 1.2), 0.03, 1) : 0);
@@ -301,8 +301,8 @@ namespace AIBridge.Pilot
 
         private void CheckPropulsion(Autopilot ap, Vessel v, double ut, string when)
         {
-            int active; double thrust, idleStage1, massPerStage;
-            Guidance.EngineStats(v, out thrust, out idleStage1, out massPerStage, out active, out int _);
+            int active; double thrust, currentThrust, isp;
+            Guidance.EngineStats(v, out thrust, out currentThrust, out isp, out active, out int _);
             if (active > 0) { noThrustSince = -1; return; }
             if (noThrustSince < 0) { noThrustSince = ut; return; }
             if (ut - noThrustSince < 6) return;
