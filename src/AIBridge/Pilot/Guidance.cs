@@ -124,9 +124,9 @@ namespace AIBridge.Pilot
                         double atmCurve = eng.atmosphereCurve.Evaluate((float)pressureAtm);
                         double vacCurve = eng.atmosphereCurve.Evaluate(0f);
                         if (atmCurve <= 0 || vacCurve <= 0) continue;
-                        double vacThrust = eng.maxThrust * (eng.thrustPercentage / 100.0) * (atmCurve / vacCurve);
-                        maxThrust += vacThrust;
-                        fuelSum += vacThrust / (atmCurve * G0);
+                        double thrust = eng.maxThrust * (eng.thrustPercentage / 100.0) * (atmCurve / vacCurve);
+                        maxThrust += thrust;
+                        fuelSum += thrust / (atmCurve * G0);
                         currentThrust += eng.finalThrust;
                     }
                 }
