@@ -87,8 +87,8 @@ namespace AIBridge.Pilot
                 double speed = rel.magnitude;
                 if (speed < 0.01 || density <= 0) return gravity;
                 double mach = speed / Math.Max(1, body.GetSpeedOfSound(pressure, density));
-                double pseudo = 0.0005 * density * speed * speed * model.Area(mach) * cube * reynolds.Evaluate((float)(density * speed));
-                return gravity - rel * (pseudo / (model.Mass * speed));
+                double drag = 0.0005 * density * speed * speed * model.Area(mach) * cube * reynolds.Evaluate((float)(density * speed));
+                return gravity - rel * (drag / (model.Mass * speed));
             };
             for (int i = 0; i < 30000; i++)
             {
