@@ -103,7 +103,7 @@ namespace AIBridge.Pilot
                 Vector3d a1 = acc(p, v, t);
                 Vector3d p2 = p + v * (h * 0.5), v2 = v + a1 * (h * 0.5);
                 Vector3d a2 = acc(p2, v2, t + h * 0.5);
-                double g = (a2 + p2 * (mu / Math.Pow(p2.magnitude, 3))).magnitude / 9.80665;
+                double g = (a2 + p2 * (mu / Math.Pow(p2.magnitude, 3))).magnitude / Guidance.G0;
                 if (g > peakG) peakG = g;
                 p += v2 * h;
                 v += a2 * h;
