@@ -395,7 +395,7 @@ namespace AIBridge.Pilot
         {
             int open = 0;
             if (!UseChutes) return 0;
-            double surfacePressure = v.staticPressurekPa * PhysicsGlobals.KpaToAtmospheres;
+            double pressureAtm = v.staticPressurekPa * PhysicsGlobals.KpaToAtmospheres;
             foreach (var c in Chutes(v))
             {
                 if (c.deploymentState == ModuleParachute.deploymentStates.SEMIDEPLOYED
@@ -405,7 +405,7 @@ namespace AIBridge.Pilot
                     if (HasTarget && v.radarAltitude > 3500) continue;
                     if (PoweredAim && AllowEngines && !(powered != null && powered.OverTheSpot || !HasUsableEngine(v))) continue;
                     if (c.deploymentSafeState != ModuleParachute.deploymentSafeStates.SAFE) continue;
-                    if (surfacePressure >= c.minAirPressureToOpen && v.verticalSpeed < 0)
+                    if (pressureAtm >= c.minAirPressureToOpen && v.verticalSpeed < 0)
                     {
                         c.Deploy();
                         if (!chutesLogged) { chutesLogged = true; ap.Log.Add("parachutes out at " + Math.Round(v.altitude) + " m and " + Math.Round(v.srfSpeed) + " m/s"); }
