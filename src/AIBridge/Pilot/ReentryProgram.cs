@@ -381,9 +381,9 @@ namespace AIBridge.Pilot
             }
             else if (!double.IsNaN(entryIn) && entryIn > 45) return;
             if (ut - lastStageUT < 1.5 || TimeWarp.CurrentRateIndex != 0) return;
-            int sepStage = -1;
-            foreach (var c in Chutes(v)) if (c.part.inverseStage > sepStage) sepStage = c.part.inverseStage;
-            if (sepStage < 0 || v.currentStage - 1 <= sepStage) { staged = true; stagingAttitude = false; return; }
+            int chuteStage = -1;
+            foreach (var c in Chutes(v)) if (c.part.inverseStage > chuteStage) chuteStage = c.part.inverseStage;
+            if (chuteStage < 0 || v.currentStage - 1 <= chuteStage) { staged = true; stagingAttitude = false; return; }
             int before = v.parts.Count;
             KSP.UI.Screens.StageManager.ActivateNextStage();
             lastStageUT = ut;
