@@ -163,7 +163,7 @@ namespace AIBridge.Pilot
 
             // The landing point after a burn at ut with the given tilt (null if it cannot be
             // predicted)
-            Func<double, double, Vector3d?> step = delegate(double ut, double tilt)
+            Func<double, double, Vector3d?> landingAfter = delegate(double ut, double tilt)
             {
                 Vector3d ground0;
                 double lutStep, peakStep;
@@ -184,7 +184,7 @@ namespace AIBridge.Pilot
             // Delaying the burn turns the landing point around the orbit normal. Measure that
             // turn first and aim along it.
             double t0 = now + 90;
-            Vector3d? atZero = step(t0, 0), at60 = step(t0 + 60, 0);
+            Vector3d? atZero = landingAfter(t0, 0), at60 = landingAfter(t0 + 60, 0);
             if (atZero == null || at60 == null)
                 throw new ApiException("Cannot predict the entry: " + (Why ?? "unknown reason")
                     + " (entry mass " + Math.Round(model.Mass, 3) + " t, drag area at Mach 1: "
@@ -202,7 +202,7 @@ namespace AIBridge.Pilot
             double ut = t0 + k / Math.Abs(omega);
             double tilt = 0;
 
-            Vector3d? result = step(ut, tilt);
+            Vector3d? result = landingAfter(ut, tilt);
             if (result == null)
                 throw new ApiException("Cannot predict the entry for the chosen burn time: "
                     + (Why ?? "unknown reason") + ".");
@@ -213,7 +213,7 @@ namespace AIBridge.Pilot
                 // miss offset.
                 double[] off = offsetFor((Vector3d)result);
                 if (Math.Sqrt(off[0] * off[0] + off[1] * off[1]) * body.Radius < 150) break;
-                Vector3d? plusT = step(ut + 4, tilt), plusA = step(ut, tilt + 0.4);
+                Vector3d? plusT = landingAfter(ut + 4, tilt), plusA = landingAfter(ut, tilt + 0.4);
                 if (plusT == null || plusA == null) break;
                 double[] gt = offsetFor((Vector3d)plusT), ga = offsetFor((Vector3d)plusA);
                 double dtT = (gt[0] - off[0]) / 4, daT = (ga[0] - off[0]) / 0.4;
@@ -226,7 +226,7 @@ namespace AIBridge.Pilot
                 dTilt = OrbitMath.Clamp(dTilt, -6, 6);
                 double nextUT = Math.Max(now + 45, ut + dUT);
                 double nextTilt = OrbitMath.Clamp(tilt + dTilt, -35, 35);
-                Vector3d? next = step(nextUT, nextTilt);
+                Vector3d? next = landingAfter(nextUT, nextTilt);
                 if (next == null) break;
                 ut = nextUT; tilt = nextTilt; result = next;
             }
