@@ -114,10 +114,10 @@ namespace AIBridge.Pilot
             var r = outbound.getRelativePositionAtUT(atUT);
             var v = outbound.getOrbitalVelocityAtUT(atUT);
             var gap = Math.Max(0.0, r.magnitude - rPe);
-            var inArrival = body.gravParameter / (rPe * rPe);
+            var gArrival = body.gravParameter / (rPe * rPe);
             var falling = Math.Max(0.0, Vector3d.Dot(r.normalized, v));
 
-            return miss + 3.0 * (dv.magnitude + Math.Sqrt(2.0 * inArrival * gap) + 2.0 * falling);
+            return miss + 3.0 * (dv.magnitude + Math.Sqrt(2.0 * gArrival * gap) + 2.0 * falling);
         }
 
         /// <summary>
