@@ -320,10 +320,10 @@ namespace AIBridge.Pilot
             double dt = Math.Max(0.005, TimeWarp.fixedDeltaTime);
             Vector3d air = Aero.AirVelocity(v);
             double speed = air.magnitude;
-            double climb = v.verticalSpeed - Vector3d.Dot(air, Guidance.Up(v));
+            double updraft = v.verticalSpeed - Vector3d.Dot(air, Guidance.Up(v));
 
             // The flight-path angle through the air.
-            double gamma = speed > 5 ? Math.Asin(OrbitMath.Clamp((v.verticalSpeed - climb) / speed, -1, 1)) * Rad2Deg : 0;
+            double gamma = speed > 5 ? Math.Asin(OrbitMath.Clamp((v.verticalSpeed - updraft) / speed, -1, 1)) * Rad2Deg : 0;
             Aoa = Aero.AngleOfAttack(v);
             aoaFiltered += (Aoa - aoaFiltered) * Math.Min(1, dt / 1.5);
 
@@ -351,7 +351,7 @@ namespace AIBridge.Pilot
             }
 
             // The flight-path angle through the air that delivers the demanded climb.
-            double gammaAir = Math.Asin(OrbitMath.Clamp((demandedClimb - climb) / Math.Max(speed, 25), -0.5, 0.5)) * Rad2Deg;
+            double gammaAir = Math.Asin(OrbitMath.Clamp((demandedClimb - updraft) / Math.Max(speed, 25), -0.5, 0.5)) * Rad2Deg;
             double pitchDemand = gammaAir + aoaFiltered + /* ki */ 1.0 * (gammaAir - gamma);
             // Ceiling: never ask the nose above the flight path by more than MaxAoA.
             pitchDemand = Math.Min(pitchDemand, gamma + MaxAoA);
