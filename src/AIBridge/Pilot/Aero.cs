@@ -54,11 +54,11 @@ namespace AIBridge.Pilot
             if (rating < 0.05 || liftCurve == null) return double.NaN;
             double cl = liftCurve.Evaluate((float)Math.Sin(aoaDeg * Deg2Rad));
             if (cl <= 0.01) return double.NaN;
-            double lift = v.totalMass * Guidance.LocalGravity(v) / (PhysicsGlobals.LiftMultiplier * cl * rating);
+            double dynamicPressure = v.totalMass * Guidance.LocalGravity(v) / (PhysicsGlobals.LiftMultiplier * cl * rating);
             double density = v.atmDensity > 0.01 ? v.atmDensity
                 : (v.mainBody.atmosphere ? v.mainBody.GetDensity(v.mainBody.GetPressure(0), v.mainBody.GetTemperature(0)) : 0);
             if (density <= 0.001) return double.NaN;
-            return Math.Sqrt(2 * lift / density);
+            return Math.Sqrt(2 * dynamicPressure / density);
         }
 
         /// <summary>
