@@ -45,11 +45,11 @@ namespace AIBridge.Pilot
             // at most 20°/s), and closed through the measured heading rate.
             double demand = error * 1.0;
             double v_ = Math.Max(2, v.srfSpeed);
-            double yawLimit = Math.Min(20, 2.5 / v_ * 57.29577951308232);       // deg/s
+            double yawLimit = Math.Min(20, 2.5 / v_ * Aero.Rad2Deg);       // deg/s
             double yawCommand = OrbitMath.Clamp(demand, -yawLimit, yawLimit);
             double turn = yawCommand + 0.5 * (yawCommand - headingRate);
             SteeringGeometry(v, out double wheelbase, out double steerLimit);
-            double wheelAngle = Math.Atan(turn * 0.017453292519943295 * wheelbase / v_) * 57.29577951308232;
+            double wheelAngle = Math.Atan(turn * Aero.Deg2Rad * wheelbase / v_) * Aero.Rad2Deg;
             ap.WheelSteer = (float)(wheelSign * OrbitMath.Clamp(wheelAngle / steerLimit, -1, 1));
             double demandYaw = error / 10 - headingRate / 15;
             ap.YawOverride = (float)OrbitMath.Clamp(demandYaw, -0.6, 0.6);
