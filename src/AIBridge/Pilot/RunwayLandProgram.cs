@@ -136,8 +136,7 @@ namespace AIBridge.Pilot
                 hold.BankLimit = above < 60 ? 12 : 30;
 
                 double wanted = System.Math.Max(0, AimPoint - x) * tan;
-                double sinkRate = v.horizontalSrfSpeed;
-                hold.VerticalSpeed = OrbitMath.Clamp(-sinkRate * tan + 0.25 * (wanted - above), -16, 4);
+                hold.VerticalSpeed = OrbitMath.Clamp(-v.horizontalSrfSpeed * tan + 0.25 * (wanted - above), -16, 4);
                 Phase = "final, " + System.Math.Round(-x) + " m to the threshold, " + System.Math.Round(above) + " m up, " + System.Math.Round(y) + " m " + (y >= 0 ? "right" : "left") + " of the centreline";
 
                 if (agl < 7 + 0.5 * System.Math.Max(0, -v.verticalSpeed) && x > -900)
