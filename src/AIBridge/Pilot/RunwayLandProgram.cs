@@ -194,8 +194,8 @@ namespace AIBridge.Pilot
                 bool settled = System.Math.Abs(steering.Error) <= 3 && System.Math.Abs(steering.HeadingRate) <= 6
                                && Aero.Pitch(v) >= -3 && (double.IsNaN(Aero.Bank(v)) || System.Math.Abs(Aero.Bank(v)) <= 5);
                 steadySince = settled ? (steadySince < 0 ? now : steadySince) : -1;
-                bool wantChocks = v.Landed && now - touchdownUT > 1.0 && steadySince >= 0 && (now - steadySince) > 0.4;
-                if (v.ActionGroups[KSPActionGroup.Brakes] != wantChocks) v.ActionGroups.SetGroup(KSPActionGroup.Brakes, wantChocks);
+                bool wantBrakes = v.Landed && now - touchdownUT > 1.0 && steadySince >= 0 && (now - steadySince) > 0.4;
+                if (v.ActionGroups[KSPActionGroup.Brakes] != wantBrakes) v.ActionGroups.SetGroup(KSPActionGroup.Brakes, wantBrakes);
 
                 if (!v.Landed)
                 {
