@@ -76,8 +76,8 @@ namespace AIBridge.Pilot
 
                 // The path height over the fix, plus a tenth of the distance beyond 3 km.
                 double enterAt = Strip.Altitude + (FinalDistance + AimPoint) * tan;
-                double mine = enterAt + System.Math.Max(0, dist - 3000) * 0.1;
-                if (!circling && v.altitude - mine > 600 && dist < 15000)
+                double aimAltitude = enterAt + System.Math.Max(0, dist - 3000) * 0.1;
+                if (!circling && v.altitude - aimAltitude > 600 && dist < 15000)
                 {
                     circling = true;
                     ap.Log.Add("too high for the approach: losing " + System.Math.Round(v.altitude - enterAt) + " m in a circle round the approach fix first");
