@@ -17,7 +17,7 @@ namespace AIBridge.Pilot
         private bool started, gearDown;
         private int attempts = 1;
         private double gearOffset = 1.5;
-        private double gearAge = -1e9, touchdownUT = -1, floatingSince = -1, steadySince = -1;
+        private double gearCheckUT = -1e9, touchdownUT = -1, floatingSince = -1, steadySince = -1;
         private bool circling;              // circling down round the approach fix to lose extra height
         private double approachSpeed, startAltitude, minSpeed;
         // Along the ideal approach path: metres past the threshold (negative = out), and metres to one side.
@@ -57,10 +57,10 @@ namespace AIBridge.Pilot
             Locate(v);
 
             double tan = System.Math.Tan(Glideslope * (System.Math.PI / 180));
-            if (now - gearAge > 2 && gearDown)
+            if (now - gearCheckUT > 2 && gearDown)
             {
                 gearOffset = LandProgram.LowestPointBelowCoM(v);
-                gearAge = now;
+                gearCheckUT = now;
             }
             // Height of the gear above the runway elevation, and above the ground below.
             double above = v.altitude - Strip.Altitude - gearOffset;
@@ -127,7 +127,7 @@ namespace AIBridge.Pilot
             case State.Final:
             {
                 // Get the gear down once on the glideslope, not for the whole run in from the fix
-                if (!gearDown && x > -6000) { Gear.Set(v, true); gearDown = true; gearAge = now - 1; v.ActionGroups.SetGroup(KSPActionGroup.Brakes, false); }
+                if (!gearDown && x > -6000) { Gear.Set(v, true); gearDown = true; gearCheckUT = now - 1; v.ActionGroups.SetGroup(KSPActionGroup.Brakes, false); }
 
                 double look = OrbitMath.Clamp(0.35 * System.Math.Abs(x), 350, 2500);
                 hold.Heading = Strip.Heading - System.Math.Atan2(y, look) * (180 / System.Math.PI);
