@@ -86,12 +86,12 @@ namespace AIBridge.Pilot
             rcsAccel = OrbitMath.Clamp(thrust / Math.Max(0.01, v.totalMass), 0.02, 3.0);
 
             // How far each vessel reaches out from its port.
-            double third = 0, mine = 0;
+            double theirs = 0, mine = 0;
             foreach (Part p in targetVessel.parts)
-                third = Math.Max(third, (p.transform.position - Theirs.nodeTransform.position).magnitude);
+                theirs = Math.Max(theirs, (p.transform.position - Theirs.nodeTransform.position).magnitude);
             foreach (Part p in v.parts)
                 mine = Math.Max(mine, (p.transform.position - Mine.nodeTransform.position).magnitude);
-            clearRadius = OrbitMath.Clamp(third * 0.6 + mine * 0.6 + 4.0, 5.0, 80.0);
+            clearRadius = OrbitMath.Clamp(theirs * 0.6 + mine * 0.6 + 4.0, 5.0, 80.0);
             // Put the point in front of the port at least that range out, so a long ship still has
             // room to line up. Capped at 40 m.
             StandoffDistance = Math.Max(StandoffDistance,
