@@ -236,11 +236,11 @@ namespace AIBridge.Pilot
                     target = Toward(clearTarget - gap, cruise);
                     break;
                 case State.Standoff:
-                    Vector3d rel2 = fwd * StandoffDistance - gap;
-                    Phase = "lining up " + Math.Round(StandoffDistance) + " m in front of the port, " + Math.Round(rel2.magnitude, 1) + " m to go";
-                    target = Toward(rel2, cruise);
+                    Vector3d toStandoff = fwd * StandoffDistance - gap;
+                    Phase = "lining up " + Math.Round(StandoffDistance) + " m in front of the port, " + Math.Round(toStandoff.magnitude, 1) + " m to go";
+                    target = Toward(toStandoff, cruise);
                     if (axial < 2.0 && lateral > 2.0) state = State.Clear;
-                    else if ((rel2.magnitude < 1.5 || (lateral < 1.2 && axial > 2.0 && axial < StandoffDistance + 4.0))
+                    else if ((toStandoff.magnitude < 1.5 || (lateral < 1.2 && axial > 2.0 && axial < StandoffDistance + 4.0))
                              && relSpeed < 0.3 && aligned)
                         state = State.Approach;
                     break;
