@@ -116,8 +116,8 @@ namespace AIBridge.Pilot
             CelestialBody body = v.mainBody;
             if (Eva.OnALadder) { Fail("the kerbal is holding a ladder; let go first"); return; }
             Vector3d up = Guidance.Up(v);
-            Vector3d here = body.GetWorldSurfacePosition(Lat, Lon, v.altitude);
-            Vector3d toGo = Vector3d.Exclude(up, here - v.CoMD);
+            Vector3d spot = body.GetWorldSurfacePosition(Lat, Lon, v.altitude);
+            Vector3d toGo = Vector3d.Exclude(up, spot - v.CoMD);
             distance = toGo.magnitude;
             Phase = Math.Round(distance, 1) + " m to go (" + ctl.State + ")";
             if (distance <= Radius)
