@@ -79,7 +79,7 @@ namespace AIBridge.Api
             }
             o.Add("on_ladder", eva.OnALadder);
 
-            double thrust = eva.linPower / Math.Max(0.01, v.totalMass);
+            double accel = eva.linPower / Math.Max(0.01, v.totalMass);
             double gLocal = Guidance.LocalGravity(v);
             JObj jp = new JObj().Add("fitted", eva.HasJetpack);
             if (eva.HasJetpack) {
@@ -87,7 +87,7 @@ namespace AIBridge.Api
                   .Add("propellant", Math.Round(eva.Fuel, 2) + "/" + Math.Round(eva.FuelCapacity, 2));
                 if (v.LandedOrSplashed || v.radarAltitude < 2000) {
                     // Thrust to spare over local gravity.
-                    jp.Add("can_lift_here", thrust > gLocal * 1.15);
+                    jp.Add("can_lift_here", accel > gLocal * 1.15);
                 }
             }
             o.Add("jetpack", jp);
