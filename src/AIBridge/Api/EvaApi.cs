@@ -381,7 +381,7 @@ namespace AIBridge.Api
                     host.Note(v.GetDisplayName() + " is planting a flag");
                     // Wait for the new flag and its naming dialog, then fill in name and plaque and confirm.
                     float deadline = Time.realtimeSinceStartup + 25;
-                    string ship = a.Str("name"), plaque = a.Str("plaque");
+                    string flagName = a.Str("name"), plaque = a.Str("plaque");
                     bool named = false;
                     while (Time.realtimeSinceStartup < deadline && !named) {
                         yield return new WaitSec(0.5f);
@@ -390,7 +390,7 @@ namespace AIBridge.Api
                         }
                         yield return new WaitSec(0.5f);
                         DialogApi.FillText(null, new List<string> {
-                            string.IsNullOrEmpty(ship) ? null : ship,
+                            string.IsNullOrEmpty(flagName) ? null : flagName,
                             string.IsNullOrEmpty(plaque) ? null : plaque
                         });
                         yield return null;
