@@ -279,12 +279,12 @@ namespace AIBridge.Pilot
             if (now - terrainCheckUT < 0.5) return;
             terrainCheckUT = now;
             CelestialBody b = v.mainBody;
-            double base_ = Math.Max(30, v.horizontalSrfSpeed);
+            double groundSpeed = Math.Max(30, v.horizontalSrfSpeed);
             double highest = 0, needed = 0;
             foreach (double dir in new[] { Track, Track - 6, Track + 6, Heading })
                 foreach (double s in new double[] { 4, 9, 15, 23, 33, 45, 60, 80, 105, 135, 170 })
                 {
-                    Api.SurfaceApi.Spot o = Api.SurfaceApi.Offset(b, v.latitude, v.longitude, dir, base_ * s);
+                    Api.SurfaceApi.Spot o = Api.SurfaceApi.Offset(b, v.latitude, v.longitude, dir, groundSpeed * s);
                     double t = Math.Max(0, b.TerrainAltitude(o.Lat, o.Lon, true)) + TerrainClearance;
                     if (t > highest) highest = t;
                     if (t > v.altitude) needed = Math.Max(needed, (t - v.altitude) / s);
